@@ -1,0 +1,35 @@
+using CALVATOR.CommonContracts;
+using CALVATOR.Models;
+using System.Collections.Generic;
+
+
+namespace CALVATOR.Plugin
+{
+    public class AvailableGatewayInfoSnapshot : IAvailableGatewayInfoSnapshot
+    {
+        private readonly IGatewayFactoryProvider _fact;
+        private IReadOnlyList<GatewayInfo> _availableGateways = null;
+        private readonly object _sync = new();
+        public AvailableGatewayInfoSnapshot(IGatewayFactoryProvider factory)
+        {
+            _fact = factory;
+        }
+        public IReadOnlyList<GatewayInfo>? GetAvailableGateways()
+        {
+            if (_availableGateways == null)
+                Refresh();
+            return _availableGateways;
+        }
+        public void Refresh()
+        {
+            lock (_sync)
+            {
+                _availableGateways = _fact.FindAllChannels();
+            }
+        }
+        public void Invalidate()
+        {
+            _availableGateways = null;
+        }
+    }
+}

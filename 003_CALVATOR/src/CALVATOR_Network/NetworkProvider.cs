@@ -1,0 +1,54 @@
+namespace CALVATOR.Network;
+
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using Microsoft.Extensions.Logging;
+using CALVATOR.Models;
+using CALVATOR.Plugin;
+using CALVATOR.Network.J1939;
+using CALVATOR.Network.CanOpen;
+
+public class NetworkProvider : INetworkFactory
+{
+    private readonly Dictionary<Protocol, INetwork> _networks = new Dictionary<Protocol, INetwork>();
+    private IGatewayFactoryProvider gatewayFact;
+    private readonly ILogger<NetworkProvider> _logger;
+    private readonly J1939DeviceTypeResolver _j1939Judge;
+    private readonly CanOpenDeviceTypeResolver _canOpenJudge;
+    private object _networkLock = new object();
+
+    public NetworkProvider(
+        IGatewayFactoryProvider fact,
+        ILogger<NetworkProvider> logger,
+        J1939DeviceTypeResolver j1939Judge,
+        CanOpenDeviceTypeResolver canOpenJudge)
+    {
+        this.gatewayFact = fact;
+        _logger = logger;
+        _j1939Judge = j1939Judge;
+        _canOpenJudge = canOpenJudge;
+    }
+
+    public INetwork ObtainNetworkHandler(INetworkConfigProvider configProvider)
+    {
+        var protocol = configProvider.Current.Protocol;
+        INetwork? network = null;
+
+        lock (_networkLock)
+        {
+            if (!_networks.TryGetValue(protocol, out network))
+            {
+                network = protocol switch
+                {
+                    Protocol.CanOpen => new CanOpenNetwork(configProvider, gatewayFact, _canOpenJudge),
+                    Protocol.J1939 => new J1939Network(configProvider, gatewayFact, _j1939Judge),
+                    _ => throw new ArgumentException("Uknown network type.")
+                };
+                _networks.Add(configProvider.Current.Protocol, network);
+            }
+        }
+
+        return network;
+    }
+}

@@ -1,0 +1,9 @@
+namespace CALVATOR.Devices
+{
+    public enum EcuTypes
+    {
+        ThreeSwitchVM,
+        SixSwitchVM,
+        Unknown
+    }
+}

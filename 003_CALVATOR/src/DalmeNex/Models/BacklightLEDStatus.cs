@@ -1,0 +1,8 @@
+namespace CALVATOR.Models
+{
+    public enum BacklightLEDStatus
+    {
+        ClearLED,
+        SetBacklight
+    }
+}

@@ -1,0 +1,10 @@
+namespace CALVATOR.Models
+{
+    public enum FunctionIndicator
+    {
+        Off,
+        On,
+        FlashError,
+        NotAvailable
+    }
+}

@@ -1,0 +1,10 @@
+namespace CALVATOR.Models
+{
+    public enum LogicalChannelStatus
+    {
+        Off,
+        On,
+        Error,
+        NotAvailable
+    }
+}

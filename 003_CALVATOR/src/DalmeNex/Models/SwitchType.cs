@@ -1,0 +1,10 @@
+namespace CALVATOR.Models
+{
+    public enum SwitchType : byte
+    {
+        TwoPosition,
+        ThreePosition,
+        Disabled,
+        UnUsed
+    }
+}

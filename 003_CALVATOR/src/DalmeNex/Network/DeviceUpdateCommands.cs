@@ -1,0 +1,9 @@
+namespace CALVATOR.Network
+{
+    public enum DeviceUpdateCommands
+    {
+        AddDevice,
+        RemoveDevice,
+        ClearList
+    }
+}

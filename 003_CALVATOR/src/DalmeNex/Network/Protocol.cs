@@ -1,0 +1,8 @@
+namespace CALVATOR.Network
+{
+    public enum Protocol
+    {
+        CanOpen,
+        J1939
+    }
+}

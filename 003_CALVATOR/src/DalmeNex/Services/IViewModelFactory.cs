@@ -1,0 +1,10 @@
+using CALVATOR.Devices;
+using CALVATOR.ViewModels;
+
+namespace CALVATOR.Services
+{ 
+    public interface IViewModelFactory
+    {
+        ViewModelBase Create(CANNodeModel node);
+    }
+}

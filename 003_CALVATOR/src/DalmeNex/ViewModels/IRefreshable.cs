@@ -1,0 +1,12 @@
+namespace CALVATOR.ViewModels
+{
+    public interface IRefreshable
+    {
+        void Refresh();
+    }
+
+    public interface IRefreshableAsync
+    {
+        Task RefreshAsync();
+    }
+}

@@ -1,0 +1,9 @@
+namespace CALVATOR.ViewModels
+{
+    public enum NodeState
+    {
+        NodeOK,
+        NodeLoading,
+        NodeDisconnected
+    }
+}

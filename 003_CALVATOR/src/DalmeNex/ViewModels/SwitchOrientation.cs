@@ -1,0 +1,7 @@
+namespace CALVATOR.ViewModels;
+
+public enum SwitchOrientation
+{
+    Default,
+    Reverse,
+}
