@@ -28,8 +28,8 @@ namespace CALVATOR.Network.CanOpen
             var manResult = RetryHelper.TryUntilSuccess(
                 () => CanOpenSwitchReaders.ReadManufacturerCode(gw, node.ClaimedAddress),
                 result => result.IsSuccess,
-                retryCount: 5,
-                retryDelay: TimeSpan.FromMilliseconds(100));
+                maxAttempts: 5,
+                delay: TimeSpan.FromMilliseconds(100));
 
 
             // If manufacturer reading is not successful we skip this node because we can't prove that it is Aldaro VM.
@@ -46,8 +46,8 @@ namespace CALVATOR.Network.CanOpen
             var nameResult = RetryHelper.TryUntilSuccess(
                 () => CanOpenSwitchReaders.ReadManufacturerDeviceName(gw, node.ClaimedAddress),
                 result => result.IsSuccess,
-                retryCount: 5,
-                retryDelay: TimeSpan.FromMilliseconds(100));
+                maxAttempts: 5,
+                delay: TimeSpan.FromMilliseconds(100));
 
             if (nameResult is null || !nameResult.IsSuccess)
             {
@@ -66,8 +66,8 @@ namespace CALVATOR.Network.CanOpen
             var ecuResult = RetryHelper.TryUntilSuccess(
                 () => CanOpenSwitchReaders.ReadDeviceType(gw, node.ClaimedAddress),
                 result => result.IsSuccess,
-                retryCount: 5,
-                retryDelay: TimeSpan.FromMilliseconds(100));
+                maxAttempts: 5,
+                delay: TimeSpan.FromMilliseconds(100));
 
             if (ecuResult != null && ecuResult.IsSuccess)
                     node.EcuType = ecuResult.Value switch
@@ -85,8 +85,8 @@ namespace CALVATOR.Network.CanOpen
             var swVersionResult = RetryHelper.TryUntilSuccess(
                 () => CanOpenSwitchReaders.ReadSoftwareVersion(gw, node.ClaimedAddress),
                 result => result.IsSuccess,
-                retryCount: 5,
-                retryDelay: TimeSpan.FromMilliseconds(100));
+                maxAttempts: 5,
+                delay: TimeSpan.FromMilliseconds(100));
 
             if(swVersionResult != null && swVersionResult.IsSuccess)
             {
@@ -103,8 +103,8 @@ namespace CALVATOR.Network.CanOpen
             var serialNumberResult = RetryHelper.TryUntilSuccess(
                 () => CanOpenSwitchReaders.ReadSerialNumber(gw, node.ClaimedAddress),
                 result => result.IsSuccess,
-                retryCount: 5,
-                retryDelay: TimeSpan.FromMilliseconds(100));
+                maxAttempts: 5,
+                delay: TimeSpan.FromMilliseconds(100));
 
             if (serialNumberResult != null && serialNumberResult.IsSuccess)
                 node.SerialNumber = serialNumberResult.Value;

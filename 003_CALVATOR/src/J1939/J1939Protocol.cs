@@ -36,7 +36,7 @@ namespace CALVATOR.Network.J1939
             while (retries-- > 0)
             {
                 var sendResult = connection.SendMessage(requestCanId, reqData, dlc, true);
-                if (sendResult != CanResultCode.Success)
+                if (sendResult != CanResultCode.Ok)
                     return (sendResult, Array.Empty<byte>());
 
                 int start = Environment.TickCount;
@@ -48,22 +48,22 @@ namespace CALVATOR.Network.J1939
                             uint pgn = J1939MessageHelper.ExtractPGNFromCANId((uint)msg.ID);
                             byte msgSource = J1939MessageHelper.GetSourceAddressFromID((uint)msg.ID);
                             if (pgn != requestedPGN || msgSource != targetAddress || msg.Data == null || msg.Data[0] != controlByte)
-                                return CanResultCode.NoSuccess;
-                            return CanResultCode.Success;
+                                return CanResultCode.Filtered;
+                            return CanResultCode.Ok;
                         }
                         : msg =>
                         {
                             uint pgn = J1939MessageHelper.ExtractPGNFromCANId((uint)msg.ID);
                             byte msgSource = J1939MessageHelper.GetSourceAddressFromID((uint)msg.ID);
                             if (pgn != requestedPGN || msgSource != targetAddress)
-                                return CanResultCode.NoSuccess;
-                            return CanResultCode.Success;
+                                return CanResultCode.Filtered;
+                            return CanResultCode.Ok;
                         };
 
                     var received = connection.ReceiveMessage(filterFunc, timeoutMs);
 
-                    if (received.Code == CanResultCode.Success)
-                        return (CanResultCode.Success, received.Msg?.Data);
+                    if (received.Code == CanResultCode.Ok)
+                        return (CanResultCode.Ok, received.Msg?.Data);
                 }
             }
 
@@ -76,14 +76,14 @@ namespace CALVATOR.Network.J1939
     int timeoutMs)
         {
             int start = Environment.TickCount;
-            CanResultCode returnResult = CanResultCode.ReceiveTimeout;
+            CanResultCode returnResult = CanResultCode.Timeout;
             TpMessage returnMsg = null;
 
             while (Environment.TickCount - start < timeoutMs && returnMsg == null)
             {
                 var (result, frameId, frameData) = connection.ReceiveMessage(20);
 
-                if (result == CanResultCode.Success &&
+                if (result == CanResultCode.Ok &&
                     J1939MessageHelper.ExtractPGNFromCANId(frameId) == 0xEC00 &&
                     frameData != null && frameData.Length >= 8 &&
                     frameData[0] == 32)
@@ -116,16 +116,16 @@ namespace CALVATOR.Network.J1939
             uint requestId = J1939MessageHelper.MakeCanID(6, 0xEA00, destinationAddress, sourceAddress);
             var sendResult = connection.SendMessage(requestId, reqData, 3, true);
 
-            if (sendResult != CanResultCode.Success)
+            if (sendResult != CanResultCode.Ok)
                 return (sendResult, null);
 
             var (result, msg) = ReadTPConnectionManagementFrame(connection, requestedPGN, 1000);
 
-            if (result == CanResultCode.Success && msg != null)
+            if (result == CanResultCode.Ok && msg != null)
             {
                 var (dataResult, data) = ReadTPDataTransferFrames(connection, requestedPGN, msg, timeoutMs);
 
-                if (dataResult == CanResultCode.Success)
+                if (dataResult == CanResultCode.Ok)
                     return (dataResult, data);
             }
 
@@ -139,7 +139,7 @@ namespace CALVATOR.Network.J1939
             int timeoutMs)
         {
             uint totalPackets = msg.TotalPacketCount;
-            CanResultCode returnStatus = CanResultCode.ReceiveTimeout;
+            CanResultCode returnStatus = CanResultCode.Timeout;
             int startTime = Environment.TickCount;
 
             byte[]? data = null;
@@ -148,7 +148,7 @@ namespace CALVATOR.Network.J1939
             {
                 var (result, frameId, frameData) = connection.ReceiveMessage(100);
 
-                if (result == CanResultCode.Success &&
+                if (result == CanResultCode.Ok &&
                     J1939MessageHelper.GetSourceAddressFromID(frameId) == msg.Source &&
                     J1939MessageHelper.ExtractPGNFromCANId(frameId) == 0xEB00 &&
                     frameData != null && frameData.Length >= 8)
@@ -161,7 +161,7 @@ namespace CALVATOR.Network.J1939
                     if (totalPackets == 0)
                     {
                         data = msg.Packets.SelectMany(b => b).Take(msg.TotalBytes).ToArray();
-                        returnStatus = CanResultCode.Success;
+                        returnStatus = CanResultCode.Ok;
                     }
                 }
             }
@@ -175,15 +175,15 @@ namespace CALVATOR.Network.J1939
     byte destinationAddress,
     uint pgn,
     byte[] payload,
-    int timeoutMs)
+    int timeoutMs = 400)
         {
             uint id = J1939MessageHelper.MakeCanID(6, pgn, destinationAddress, sourceAddress);
-            CanResultCode ackResult = CanResultCode.Success;
+            CanResultCode ackResult = CanResultCode.Ok;
             Task.Delay(200).Wait();
             var sendResult = connection.SendMessage(id, payload, payload.Length, true);
             Task.Delay(200).Wait();
 
-            if (sendResult == CanResultCode.Success)
+            if (sendResult == CanResultCode.Ok)
             {
                 ackResult = connection.ReceiveMessage(msg =>
                 {
@@ -192,7 +192,7 @@ namespace CALVATOR.Network.J1939
 
                     // PGN must be 0xE800
                     if (msgPgn != 0xE800)
-                        return CanResultCode.NoSuccess;
+                        return CanResultCode.Filtered;
 
                     // Bytes 6–7 (msg.Data[5], msg.Data[6]) must match pgn (LSB, MSB)
                     int pgnFromData = msg.Data != null ? (msg.Data[6] << 8 | msg.Data[5]) : 0;
@@ -200,13 +200,13 @@ namespace CALVATOR.Network.J1939
                     // Control byte at byte 0 must be 0x00 (positive ACK)
                     byte controlByte = msg.Data?[0] ?? 0xFF;
                     if (controlByte != (byte)AckControlByteValue.PositiveAck)
-                        return CanResultCode.WriteReadInvalid;
+                        return CanResultCode.Nack;
 
                     // Additional check - verify it's actually for our PGN
                     if (msgSource != destinationAddress || pgnFromData != pgn)
-                        return CanResultCode.NoSuccess;
+                        return CanResultCode.Filtered;
 
-                    return CanResultCode.Success;
+                    return CanResultCode.Ok;
                 }, timeoutMs).Code;
             }
             else
@@ -232,7 +232,7 @@ namespace CALVATOR.Network.J1939
     byte destinationAddress,
     uint pgn,
     Func<byte[]> encoder,
-    int timeoutMs)
+    int timeoutMs = 400)
         {
             var data = encoder();
             return WritePGNReadAck(connection, sourceAddress, destinationAddress, pgn, data, timeoutMs);
@@ -258,13 +258,13 @@ namespace CALVATOR.Network.J1939
                 control,
                 timeoutMs);
 
-            if (readResult != CanResultCode.Success)
+            if (readResult != CanResultCode.Ok)
                 return new ConfigDataReadRequestResult<T>(readResult, default);
 
             if (response != null && decoder(response, out var result))
-                return new ConfigDataReadRequestResult<T>(CanResultCode.Success, result);
+                return new ConfigDataReadRequestResult<T>(CanResultCode.Ok, result);
 
-            return new ConfigDataReadRequestResult<T>(CanResultCode.DecodeFailed, default);
+            return new ConfigDataReadRequestResult<T>(CanResultCode.PayloadError, default);
         }
     }
 }

@@ -76,7 +76,7 @@ namespace CALVATOR.Network.J1939
                 channelStatus[i] = (LogicalChannelStatus)raw;
             }
 
-            value = (deviceType, deviceMode, status, channelStatus);
+            value = new SwitchStatusRecord(deviceType, deviceMode, status, channelStatus);
             return true;
         }
 

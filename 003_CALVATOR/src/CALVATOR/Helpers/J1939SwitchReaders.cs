@@ -18,7 +18,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<ushort> ReadSerialNumber(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(connection, sourceAddress, targetAddress, 0xEF00, 0xEE,
+            return J1939Protocol.ReadAndDecodePGN<ushort>(connection, sourceAddress, targetAddress, 0xEF00, 0xEE,
             J1939SwitchMessageDecoders.DecodeUInt16FromProprietary);
         }
 
@@ -30,7 +30,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadBaudRate(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(connection, sourceAddress, targetAddress, 0xEF00, 0xEA, J1939SwitchMessageDecoders.DecodeByteFromProprietary);
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0xEA, J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadProgrammedAddress(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(connection, sourceAddress, targetAddress, 0xEF00, 0xE1,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0xE1,
             J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
@@ -55,7 +55,7 @@ namespace CALVATOR.Helpers
         /// <returns>Returns the list of type of logical channels (Values from the class SwitchType)</returns>
         public static ConfigDataReadRequestResult<List<SwitchType>> ReadPhysicalSwitchTypes(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(
+            return J1939Protocol.ReadAndDecodePGN<List<SwitchType>>(
                 connection, sourceAddress, targetAddress, 0xEF00, 0xCA,
                 J1939SwitchMessageDecoders.DecodeSwitchTypeFromProprietary);
         }
@@ -69,7 +69,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<SwitchStatusRecord> ReadSwitchModuleStatus(ICanGateway connection, int pgn, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(
+            return J1939Protocol.ReadAndDecodePGN<SwitchStatusRecord>(
                     connection,
                     sourceAddress,
                     targetAddress,
@@ -86,7 +86,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadSwitchOrientation(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(connection, sourceAddress, targetAddress, 0xEF00, 0xC2,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0xC2,
             J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
@@ -98,7 +98,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadSwitchAutoSleep(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(connection, sourceAddress, targetAddress, 0xEF00, 0xEB,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0xEB,
             J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
@@ -110,7 +110,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<List<BacklightLEDStatus>> ReadSwitchBacklightLEDStatus(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(connection, sourceAddress, targetAddress, 0xEF00, 0xCD,
+            return J1939Protocol.ReadAndDecodePGN<List<BacklightLEDStatus>>(connection, sourceAddress, targetAddress, 0xEF00, 0xCD,
             J1939SwitchMessageDecoders.DecodeBacklightStatus);
         }
 
@@ -122,7 +122,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadDefaultLEDBrightness(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(connection, sourceAddress, targetAddress, 0xEF00, 0x85,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0x85,
             J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
@@ -134,7 +134,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadDefaultFunctionLEDBrightness(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(connection, sourceAddress, targetAddress, 0xEF00, 0x84,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0x84,
             J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
@@ -146,7 +146,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<(int SetPGN, int TimerPGN)> ReadSetPGN(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(
+            return J1939Protocol.ReadAndDecodePGN<(int SetPGN, int TimerPGN)>(
                 connection,
                 sourceAddress,
                 targetAddress,
@@ -163,7 +163,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadCurrentConfigMode(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN(connection, sourceAddress, targetAddress, 0xEF00, 0x05,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0x05,
                  J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
     }

@@ -28,7 +28,7 @@ namespace CALVATOR.Helpers
             var canGateway = _gatewayFactory.CreateConfiguredGateway();
             if (canGateway is null)
             {
-                return new ConfigDataReadRequestResult<SwitchPackConfigModel>(CanResultCode.Disconnected);
+                return new ConfigDataReadRequestResult<SwitchPackConfigModel>(CanResultCode.NoGateway);
             }
 
             canGateway.Initialise();
@@ -91,7 +91,7 @@ namespace CALVATOR.Helpers
                         Task.Delay(200).Wait();
                         var result2 = J1939Protocol.WritePGNReadAck<(byte, int)>(canGateway, _networkConfigProvider.Current.Address, node.ClaimedAddress, request.Pgn, request.EncoderFunction);
                         request.ResultCode = result2;
-                        if (request.ResultCode != CanResultCode.Success)
+                        if (request.ResultCode != CanResultCode.Ok)
                         {
                             Problems.Add(request.ErrorReport());
                         }
@@ -126,12 +126,12 @@ namespace CALVATOR.Helpers
 
             var result = RetryHelper.TryUntilSuccess<CanResultCode?>(
                 action: () => J1939Writers.ChangeMode(connection, _networkConfigProvider.Current.Address, node.ClaimedAddress, targetMode),
-                successCondition: r => r == CanResultCode.Success,
+                successCondition: r => r == CanResultCode.Ok,
                 maxAttempts: 3,
                 delay: TimeSpan.FromMilliseconds(100)
             );
 
-            if (result != CanResultCode.Success)
+            if (result != CanResultCode.Ok)
             {
                 _logger.LogError($"Failed to enter {targetMode} mode, error = {result}");
                 return;

@@ -26,8 +26,8 @@ namespace CALVATOR.Plugin
         {
             return type switch
             {
-                GatewayType.KVaserGateway => "..\\plugins\\KvaserGateway.dll",
-                GatewayType.PCANGateway => "..\\plugins\\PeakGateway.dll",
+                GatewayType.Kvaser => "..\\plugins\\KvaserGateway.dll",
+                GatewayType.Peak => "..\\plugins\\PeakGateway.dll",
                 _ => null
             };
         }
@@ -39,13 +39,13 @@ namespace CALVATOR.Plugin
                 List<IGatewayPlugin>? plugin = null;
                 switch (t)
                 {
-                    case GatewayType.KVaserGateway:
+                    case GatewayType.Kvaser:
                         plugin = PluginLoader.LoadPlugin([
                                     GetPluginPath(t)
                                 ]);
 
                             break;
-                    case GatewayType.PCANGateway:
+                    case GatewayType.Peak:
                             plugin = PluginLoader.LoadPlugin([
                                     GetPluginPath(t)
                                 ]);

@@ -2,8 +2,6 @@ using CALVATOR.CommonContracts;
 using CALVATOR.Extensions;
 using CALVATOR.Helpers;
 using CALVATOR.Models;
-using CALVATOR.Models.Diagnostics;
-using CALVATOR.ViewModels.Device_Controls;
 using Microsoft.Extensions.Logging;
 using System;
 
@@ -15,7 +13,7 @@ namespace CALVATOR.Services
         private readonly ICanGateway _canGateway;
         private readonly byte _nodeAddress;
         private readonly INetworkConfigProvider _networkConfigProvider;
-        private CanResultCode _currentResult = CanResultCode.Success;
+        private CanResultCode _currentResult = CanResultCode.Ok;
         private readonly SwitchPackConfigModel _model;
 
         /// <summary>
@@ -42,7 +40,7 @@ namespace CALVATOR.Services
             Func<ICanGateway, byte, ConfigDataReadRequestResult<T>> reader,
             Action<SwitchPackConfigModel, T> setter)
         {
-            if (_currentResult != CanResultCode.Success)
+            if (_currentResult != CanResultCode.Ok)
                 return this;
 
             var result = reader(_canGateway, _nodeAddress);
@@ -146,7 +144,7 @@ namespace CALVATOR.Services
         /// </summary>
         public ConfigDataReadRequestResult<SwitchPackConfigModel> Build()
         {
-            if (_currentResult != CanResultCode.Success)
+            if (_currentResult != CanResultCode.Ok)
             {
                 return new ConfigDataReadRequestResult<SwitchPackConfigModel>(_currentResult, null);
             }

@@ -116,7 +116,7 @@ namespace CALVATOR.ViewModels
                     {
                         "250kbps", "500kbps"
                     };
-                if (_node.Protocol == Network.Protocol.CANOpen)
+                if (_node.Protocol == Network.Protocol.CanOpen)
                     return new ObservableCollection<string>
                     {
                         "125kbps", "250kbps", "500kbps"
@@ -183,7 +183,7 @@ namespace CALVATOR.ViewModels
                         _ => throw new NotImplementedException(),
                     };
                 }
-                else if (_node.Protocol == Network.Protocol.CANOpen)
+                else if (_node.Protocol == Network.Protocol.CanOpen)
                 {
                     baud = value switch
                     {
@@ -465,7 +465,7 @@ namespace CALVATOR.ViewModels
             ScreenDisabledText = "Loading configuration from device...";
             State = NodeState.NodeLoading;
             var result = await _deviceService.ReadConfigurationAsync(_node);
-            if (result.Result != CanResultCode.canOK)
+            if (result.Result != CanResultCode.Ok)
             {
                 _logger.LogError($"ERROR Reading device 0x{_node.ClaimedAddress:x2} - {(result.Result).ToString()}");
                 MessageBox.Show("Failed to read switch configuration: " + result.Result.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -492,7 +492,7 @@ namespace CALVATOR.ViewModels
             State = NodeState.NodeLoading;
 
             var wResult = await _deviceService.WriteConfigurationAsync(_node, _model);
-            if (wResult != ConfigurationCodes.ReadSuccess)
+            if (wResult != ConfigurationCodes.Success)
             {
                 _logger.LogError($"ERROR Writing to device 0x{_node.ClaimedAddress:x2} - {(wResult).ToString()}");
                 MessageBox.Show("Failed to write switch configuration: " + wResult.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -175,16 +175,16 @@ public class J1939ClaimManager
         {
             var pgn = J1939MessageHelper.ExtractPGNFromCANId((uint)msg.ID);
             var source = J1939MessageHelper.GetSourceAddressFromID((uint)msg.ID);
-            if (pgn != J1939MessageHelper.PGN_ADDRESS_CLAIMED)
+            if (pgn != J1939MessageHelper.GET_ADDRESS_CLAIM_PGN)
             {
-                return CanResultCode.INVALID_FILTER_RESULT;
+                return CanResultCode.Filtered;
             }
 
-            return CanResultCode.CAN_RESULT_OK;
+            return CanResultCode.Ok;
         }
 
         var res = _gateway.ReceiveMessage(Filter, 20);
-        if (res.Code == CanResultCode.CAN_RESULT_OK)
+        if (res.Code == CanResultCode.Ok)
         {
             if (res.Msg != null && res.Msg.Data != null)
             {
@@ -225,16 +225,16 @@ public class J1939ClaimManager
         {
             var pgn = J1939MessageHelper.ExtractPGNFromCANId((uint)msg.ID);
             var source = J1939MessageHelper.GetSourceAddressFromID((uint)msg.ID);
-            if (pgn != J1939MessageHelper.PGN_ADDRESS_CLAIMED)
+            if (pgn != J1939MessageHelper.GET_ADDRESS_CLAIM_PGN)
             {
-                return CanResultCode.INVALID_FILTER_RESULT;
+                return CanResultCode.Filtered;
             }
 
-            return CanResultCode.CAN_RESULT_OK;
+            return CanResultCode.Ok;
         }
 
         var res = _gateway.ReceiveMessage(Filter, 20);
-        if (res.Code == CanResultCode.CAN_RESULT_OK)
+        if (res.Code == CanResultCode.Ok)
         {
             if (res.Msg != null && res.Msg.Data != null)
             {
@@ -272,9 +272,9 @@ public class J1939ClaimManager
 
     private void SendAddressRequest()
     {
-        byte[] msg = J1939MessageHelper.MakeGetPGNMessage(J1939MessageHelper.PGN_ADDRESS_CLAIMED);
-        uint id = J1939MessageHelper.MakeCanID(messagePriority: 6, MessagePGN: J1939MessageHelper.PGN_REQUEST, destAddress: 255, claimedAddress: ClaimedAddress);
-        _gateway.SendMessage(id, _data: msg, dataLen: msg.Length, extended: true);
+        byte[] msg = J1939MessageHelper.MakeGetPGNMessage(J1939MessageHelper.GET_ADDRESS_CLAIM_PGN);
+        uint id = J1939MessageHelper.MakeCanID(priority: 6, pgn: J1939MessageHelper.GET_PGN_ID, destinationAddress: 255, sourceAddress: ClaimedAddress);
+        _gateway.SendMessage(id, data: msg, dlc: msg.Length, extended: true);
     }
 
     public void SendCommand(string command)

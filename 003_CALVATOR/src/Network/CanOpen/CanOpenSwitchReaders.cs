@@ -142,7 +142,7 @@ public static class CanOpenSwitchReaders
 
             for (int i = 0; i < 12; i++)
             {
-                BacklightLEDStatus t = ((switchType >> i) & 1) == 1 ? BacklightLEDStatus.SetBacklight : BacklightLEDStatus.ClearBacklight;
+                BacklightLEDStatus t = ((switchType >> i) & 1) == 1 ? BacklightLEDStatus.SetBacklight : BacklightLEDStatus.ClearLED;
 
                 types.Add(t);
             }
@@ -197,7 +197,7 @@ public static class CanOpenSwitchReaders
         var txID = ProtocolFunctionCode + targetAddress;
         var tx = new byte[8] { 0x01, 0x0, 0x0, 0x0, 0x0, 0x0, 0x0, 0x0 };
         CanResultCode code = connection.SendMessage(txID, tx, tx.Length, false);
-        if (code != CanResultCode.SUCCESS)
+        if (code != CanResultCode.Ok)
         {
             return new(code);
         }
@@ -206,18 +206,18 @@ public static class CanOpenSwitchReaders
         CanReadResult readResult = connection.ReceiveMessage(msg =>
         {
             if (msg.ID != responseId || msg.Data == null || msg.Data.Length < 2)
-                return CanResultCode.ERR_BUFFER_EMPTY;
+                return CanResultCode.Filtered;
 
-            return CanResultCode.SUCCESS;
+            return CanResultCode.Ok;
         }, 200);
 
-        if (readResult.Code != CanResultCode.SUCCESS || readResult.Msg?.Data == null)
+        if (readResult.Code != CanResultCode.Ok || readResult.Msg?.Data == null)
         {
             return new(readResult.Code);
         }
 
         DeviceType deviceType = (DeviceType)(readResult.Msg.Data[1] & 0x3);
 
-        return new(CanResultCode.SUCCESS, deviceType);
+        return new(CanResultCode.Ok, deviceType);
     }
 }

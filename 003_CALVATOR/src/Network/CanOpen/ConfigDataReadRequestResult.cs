@@ -13,7 +13,7 @@ public class ConfigDataReadRequestResult<T>
     public CanResultCode Result { get; }
     public T Value { get; }
 
-    public bool IsSuccess => Result == CanResultCode.SUCCESS;
+    public bool IsSuccess => Result == CanResultCode.Ok;
 
     public override string ToString()
     {

@@ -21,9 +21,9 @@ namespace CALVATOR.Models
         public NetworkConfigProvider(string filepath, ILogger<NetworkConfigProvider> logger)
         {
             _current = new NetworkConfig();
-            _current.BaudRate = BaudRate.BR250k;
+            _current.BaudRate = BaudRate.Baud250K;
             _current.Channel = 0U;
-            _current.GatewayType = GatewayType.PCANUSB;
+            _current.GatewayType = GatewayType.Peak;
             _current.Protocol = Protocol.J1939;
             
             Filepath = filepath;

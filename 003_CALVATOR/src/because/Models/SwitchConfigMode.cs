@@ -29,13 +29,13 @@ public class SwitchConfigModel : ChangeTrackingModelBase
     public bool IsChannel1On
     {
         get => BackLightLEDChannel1 == BacklightLEDStatus.SetBacklight;
-        set => BackLightLEDChannel1 = value ? BacklightLEDStatus.SetBacklight : BacklightLEDStatus.ClearBacklight;
+        set => BackLightLEDChannel1 = value ? BacklightLEDStatus.SetBacklight : BacklightLEDStatus.ClearLED;
     }
     
     public bool IsChannel2On
     {
         get => BackLightLEDChannel2 == BacklightLEDStatus.SetBacklight;
-        set => BackLightLEDChannel2 = value ? BacklightLEDStatus.SetBacklight : BacklightLEDStatus.ClearBacklight;
+        set => BackLightLEDChannel2 = value ? BacklightLEDStatus.SetBacklight : BacklightLEDStatus.ClearLED;
     }
 
     public SwitchConfigModel(int v)

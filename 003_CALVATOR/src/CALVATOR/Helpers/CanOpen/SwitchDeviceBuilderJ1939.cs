@@ -9,7 +9,7 @@ namespace CALVATOR.Helpers
         private readonly byte _destinationAddress;
         private readonly ICanGateway _canGateway;
         private readonly INetworkConfigProvider _networkConfigProvider;
-        private CanResultCode _currentResult = CanResultCode.Success;
+        private CanResultCode _currentResult = CanResultCode.Ok;
         private readonly SwitchPackConfigModel _model;
 
         public SwitchDeviceBuilderJ1939(ICanGateway canGateway, byte destinationAddress, INetworkConfigProvider networkConfigProvider)
@@ -24,7 +24,7 @@ namespace CALVATOR.Helpers
             Func<ICanGateway, byte, byte, ConfigDataReadRequestResult<T>> reader,
             Action<SwitchPackConfigModel, T> setter)
         {
-            if (_currentResult != CanResultCode.Success) return this;
+            if (_currentResult != CanResultCode.Ok) return this;
 
             var response = reader(_canGateway, _networkConfigProvider.Current.Address, _destinationAddress);
             if (response.IsSuccess && response.Value is not null)
@@ -44,7 +44,7 @@ namespace CALVATOR.Helpers
             Func<ICanGateway, int, byte, byte, ConfigDataReadRequestResult<T>> reader,
             Action<SwitchPackConfigModel, T> setter)
         {
-            if (_currentResult != CanResultCode.Success) return this;
+            if (_currentResult != CanResultCode.Ok) return this;
 
             var response = reader(_canGateway, pgn, _networkConfigProvider.Current.Address, _destinationAddress);
             if (response.IsSuccess && response.Value is not null)
@@ -119,13 +119,13 @@ namespace CALVATOR.Helpers
         public SwitchDeviceBuilderJ1939 ReadSetPGN() =>
             BindField(
                 J1939SwitchReaders.ReadSetPGN,
-                (d, v) => { d.VmPeriodicMsgPGN = v.PGN; d.VmStatusQueryMsgPGN = v.RequestPGN; });
+                (d, v) => { d.VmPeriodicMsgPGN = v.TimerPGN; d.VmStatusQueryMsgPGN = v.SetPGN; });
 
         // ---- End of Builder methods
 
         public ConfigDataReadRequestResult<SwitchPackConfigModel> Build()
         {
-            if (_currentResult != CanResultCode.Success)
+            if (_currentResult != CanResultCode.Ok)
             {
                 return new ConfigDataReadRequestResult<SwitchPackConfigModel>(_currentResult);
             }

@@ -9,6 +9,7 @@ using CALVATOR.Extensions;
 using CALVATOR.Models;
 using CALVATOR.Network.CanOpen;
 using CALVATOR.Plugin;
+using CALVATOR.Services;
 using Microsoft.Extensions.Logging;
 
 namespace CALVATOR.Helpers
@@ -26,13 +27,14 @@ namespace CALVATOR.Helpers
         {
             var canAdapter = _gatewayFactory.CreateConfiguredGateway();
             if (canAdapter == null)
-                return new(CanResultCode.Exception);
+                return new(CanResultCode.NoGateway);
 
             canAdapter.Initialise();
 
             var returnValue = new SwitchDeviceBuilderCanOpen(canAdapter, model.ClaimedAddress, _networkConfigProvider)
                     .ReadNodeID()
                     .ReadDeviceType()
+                    .ReadModeType()
                     .ReadSerialNumber()
                     .ReadBaudRate()
                     .ReadPhysicalSwitchTypes()
@@ -83,7 +85,7 @@ namespace CALVATOR.Helpers
                         var result = CanOpenProtocol.WriteSDO(connection, node.ClaimedAddress, builder.Index, builder.SubIndex, builder.EncoderFunction());
                         builder.ResultCode = result;
 
-                        if (builder.ResultCode != CanResultCode.Success)
+                        if (builder.ResultCode != CanResultCode.Ok)
                         {
                             Problems.Add(builder.ErrorReport());
                         }
@@ -91,7 +93,7 @@ namespace CALVATOR.Helpers
                 }
 
                 // Only consider it a success if we had a complete run with no failures
-                if (!builders.Any(a => a.ResultCode != CanResultCode.Success))
+                if (!builders.Any(a => a.ResultCode != CanResultCode.Ok))
                 {
                     returnValue = ConfigurationCodes.Success;
                 }
@@ -126,10 +128,10 @@ namespace CALVATOR.Helpers
 
             CanResultCode modeResult = RetryHelper.TryUntilSuccess(() =>
                 CanOpenProtocol.WriteSDO(connection, node.ClaimedAddress, 0x2000, 0x01, new byte[] { Convert.ToByte(targetMode) }),
-                r => r == CanResultCode.Success, maxRetries: 5, delay: TimeSpan.FromMilliseconds(100), logger: null
+                r => r == CanResultCode.Ok, maxAttempts: 5, delay: TimeSpan.FromMilliseconds(100)
             );
 
-            if (modeResult != CanResultCode.Success)
+            if (modeResult != CanResultCode.Ok)
             {
                 _logger.LogError($"Failed to enter {targetMode} mode, error = {modeResult}");
                 return;

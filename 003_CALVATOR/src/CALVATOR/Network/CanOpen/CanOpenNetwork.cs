@@ -4,6 +4,7 @@ using CALVATOR.Models;
 using CALVATOR.Plugin;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 using System.Threading;
@@ -56,6 +57,20 @@ namespace CALVATOR.Network.CanOpen
             _nodeScanner?.Wait();
             _worker?.Wait();
             _cts = null;
+        }
+
+        public override void Discover()
+        {
+        }
+
+        public override async Task<ObservableCollection<CANNodeModel>> EnumerateDevicesAsync()
+        {
+            return await Task.Run(() => EnumerateDevices());
+        }
+
+        public override ObservableCollection<CANNodeModel> EnumerateDevices()
+        {
+            return [];
         }
 
         private void _nodeScanner_OnDeviceDetected(byte nodeId, int serial) => QueueDeviceUpdate(new DeviceUpdateCommand<int>(nodeId, DeviceUpdateCommands.AddDevice, serial));

@@ -35,7 +35,7 @@ namespace CALVATOR.Network.CanOpen
 
             // Send SDO read request
             CanResultCode res = connection.SendMessage((uint)requestID, nodeInfo_Read, nodeInfo_Read.Length, false);
-            if (res != CanResultCode.CAN_ERR_OK)
+            if (res != CanResultCode.Ok)
             {
                 return new ConfigDataReadRequestResult<T?>(res, default);
             }
@@ -48,22 +48,22 @@ namespace CALVATOR.Network.CanOpen
             Func<CanMessage, CanResultCode> checkMessage = msg =>
             {
                 if (msg == null || msg.Data == null || msg.Data.Length < 8)
-                    return CanResultCode.COMMUNICATION_ERROR;
+                    return CanResultCode.Filtered;
 
                 if (msg.ID != rxCobId)
-                    return CanResultCode.COMMUNICATION_ERROR;
+                    return CanResultCode.Filtered;
 
                 ushort index_data = (ushort)(msg.Data[1] | (msg.Data[2] << 8));
                 byte subindex_data = msg.Data[3];
 
                 return (index_data == index && subindex_data == subIndex)
-                    ? CanResultCode.CAN_ERR_OK
-                    : CanResultCode.COMMUNICATION_ERROR;
+                    ? CanResultCode.Ok
+                    : CanResultCode.Filtered;
             };
 
 
             var CanReadResult = connection.ReceiveMessage(checkMessage, 200);
-            if (CanReadResult.Code != CanResultCode.CAN_ERR_OK || CanReadResult.Msg?.Data == null)
+            if (CanReadResult.Code != CanResultCode.Ok || CanReadResult.Msg?.Data == null)
             {
                 return new ConfigDataReadRequestResult<T?>(CanReadResult.Code, default);
             }
@@ -78,7 +78,7 @@ namespace CALVATOR.Network.CanOpen
             {
                 // Data is in bytes 4–7 of the SDO response
                 var val_Expedited = decoder(rxData[4..]);
-                return new ConfigDataReadRequestResult<T?>(CanResultCode.CAN_ERR_OK, val_Expedited);
+                return new ConfigDataReadRequestResult<T?>(CanResultCode.Ok, val_Expedited);
             }
 
             // Segmented transfer
@@ -98,7 +98,7 @@ namespace CALVATOR.Network.CanOpen
                 byte[] req = new byte[] { (byte)(0x60 | (toggleBit << 4)), 0, 0, 0, 0, 0, 0, 0 };
 
                 res = connection.SendMessage((uint)requestID, req, req.Length, false);
-                if (res != CanResultCode.CAN_ERR_OK)
+                if (res != CanResultCode.Ok)
                     return new ConfigDataReadRequestResult<T?>(res, default);
 
                 // Define predicate to check if the received message is a valid SDO segment response.
@@ -107,15 +107,15 @@ namespace CALVATOR.Network.CanOpen
                 Func<CanMessage, CanResultCode> predicate = msg =>
                 {
                     if (msg == null || msg.Data == null || msg.Data.Length != 8)
-                        return CanResultCode.COMMUNICATION_ERROR;
+                        return CanResultCode.Filtered;
 
-                    return (msg.ID == rxCobId) ? CanResultCode.CAN_ERR_OK : CanResultCode.COMMUNICATION_ERROR;
+                    return (msg.ID == rxCobId) ? CanResultCode.Ok : CanResultCode.Filtered;
                 };
 
 
                 // Use built-in overload with timeout of 200 ms
                 var canReadResult = connection.ReceiveMessage(predicate, 200);
-                if (canReadResult.Code != CanResultCode.CAN_ERR_OK || canReadResult.Msg?.Data==null)
+                if (canReadResult.Code != CanResultCode.Ok || canReadResult.Msg?.Data==null)
                     return new ConfigDataReadRequestResult<T?>(canReadResult.Code, default);
 
                 byte[] segData = canReadResult.Msg.Data;
@@ -134,7 +134,7 @@ namespace CALVATOR.Network.CanOpen
                 receivedData = receivedData.Take(expectedLength).ToList();
 
             var val_Segment= decoder(receivedData.ToArray());
-            return new ConfigDataReadRequestResult<T?>(CanResultCode.CAN_ERR_OK, val_Segment);
+            return new ConfigDataReadRequestResult<T?>(CanResultCode.Ok, val_Segment);
         }
 
 
@@ -174,7 +174,7 @@ namespace CALVATOR.Network.CanOpen
             requestID = sdoRxCobId;
 
             CanResultCode res = connection.SendMessage((uint)requestID, nodeInfo_Write, nodeInfo_Write.Length, false);
-            if (res != CanResultCode.CAN_ERR_OK)
+            if (res != CanResultCode.Ok)
             {
                 return res;
             }
@@ -185,22 +185,22 @@ namespace CALVATOR.Network.CanOpen
             Func<CanMessage, CanResultCode> checkMessage = msg =>
             {
                 if (msg == null || msg.Data == null || msg.Data.Length != 8)
-                    return CanResultCode.COMMUNICATION_ERROR;
+                    return CanResultCode.Filtered;
 
                 if (msg.ID != rxCobId)
-                    return CanResultCode.COMMUNICATION_ERROR;
+                    return CanResultCode.Filtered;
 
                 ushort index_data = (ushort)(msg.Data[1] | (msg.Data[2] << 8));
                 byte subindex_data = msg.Data[3];
                 
 
                 if ((msg.Data[0] & 0xE0) == 0x80)
-                    return CanResultCode.SDO_ERR_ABORT;
+                    return CanResultCode.Nack;
 
                 if ((index_data == index) && (subindex_data == subIndex))
-                    return CanResultCode.CAN_ERR_OK;
+                    return CanResultCode.Ok;
 
-                return CanResultCode.COMMUNICATION_ERROR; // no match
+                return CanResultCode.Filtered; // no match
             };
 
 

@@ -99,7 +99,7 @@ namespace CALVATOR.Network.CanOpen
                     
 
                     CanResultCode code = canReadResult.Code;
-                    if (code == CanResultCode.CAN_ERR_OK && canReadResult.Msg != null)
+                    if (code == CanResultCode.Ok && canReadResult.Msg != null)
                     {
                         (_, int id) = CanOpenMessagHelpers.DecodeCOBID(canReadResult.Msg.ID);
 
@@ -135,12 +135,12 @@ namespace CALVATOR.Network.CanOpen
         internal static CanResultCode NodeMessageFilter(CanMessage msg)
         {
             if (msg == null || msg.Data == null)
-                return CanResultCode.COMMUNICATION_ERROR;
+                return CanResultCode.Filtered;
 
             // Accept CANopen heartbeat and status messages, reject everything else
             return (CanOpenMessagHelpers.IsHeartbeatMessage(msg.ID) || CanOpenMessagHelpers.IsStatusMessage(msg.ID))
-                ? CanResultCode.CAN_ERR_OK
-                : CanResultCode.COMMUNICATION_ERROR;
+                ? CanResultCode.Ok
+                : CanResultCode.Filtered;
         }
 
     }

@@ -58,7 +58,7 @@ namespace CALVATOR.Network.CanOpen
             for (int i = 0; i < 3; i++)
             {
                 // 2 bits, e.g. 0b11 for normal, 0b01 for inverted, etc.
-                int t = (byte)(input.value?.ElementAtOrDefault(i)?.Type ?? SwitchType.Normal) & 0b11;
+                int t = (byte)(input.value?.ElementAtOrDefault(i)?.Type ?? SwitchType.UnUsed) & 0b11;
                 bits |= (ushort)(t << (i * 2));
             }
 
@@ -68,7 +68,7 @@ namespace CALVATOR.Network.CanOpen
             // analogue: readValue from config
             for (int i = 3; i < 6; i++)
             {
-                int t1 = (byte)(input.value?.ElementAtOrDefault(i)?.Type ?? SwitchType.Normal) & 0b11;
+                int t1 = (byte)(input.value?.ElementAtOrDefault(i)?.Type ?? SwitchType.UnUsed) & 0b11;
                 bits |= (ushort)(t1 << (8 + (i - 3) * 2));
             }
 
@@ -90,8 +90,8 @@ namespace CALVATOR.Network.CanOpen
             int count = Math.Min(input.value?.Count ?? 0, 6);
             for (int i = 0; i < count; i++)
             {
-                result |= (input.value[i].BackLightLEDChannel1 ? 1 : 0) << bitPos++;
-                result |= (input.value[i].BackLightLEDChannel2 ? 1 : 0) << bitPos++;
+                result |= (input.value[i].IsChannel1On ? 1 : 0) << bitPos++;
+                result |= (input.value[i].IsChannel2On ? 1 : 0) << bitPos++;
             }
 
             return EncodeUInt16((input.id, input.subId, (ushort)result));

@@ -165,7 +165,7 @@ namespace CALVATOR.ViewModels
                 string interfaceType = _netConfig.Current.GatewayType switch
                 {
                     GatewayType.Kvaser => "Kvaser",
-                    GatewayType.PeakCan => "PEAK",
+                    GatewayType.Peak => "PEAK",
                     _ => "",
                 };
                 return "Gateway: " + interfaceType;
@@ -184,7 +184,7 @@ namespace CALVATOR.ViewModels
 
                 string protocolType = _netConfig.Current.Protocol switch
                 {
-                    Protocol.CANopen => "CANopen",
+                    Protocol.CanOpen => "CANopen",
                     Protocol.J1939 => "J1939",
                     _ => "",
                 };
@@ -204,14 +204,14 @@ namespace CALVATOR.ViewModels
 
                 string baudRateText = _netConfig!.Current!.BaudRate switch
                 {
-                    BaudRate.Rate_1Mbps   => "1Mbps",
-                    BaudRate.Rate_500kbps => "500kbps",
-                    BaudRate.Rate_250kbps => "250kbps",
-                    BaudRate.Rate_125kbps => "125kbps",
-                    BaudRate.Rate_100kbps => "100kbps",
-                    BaudRate.Rate_50kbps  => "50kbps",
-                    BaudRate.Rate_83kbps  => "83kbps",
-                    BaudRate.Rate_62kbps  => "62kbps",
+                    BaudRate.Baud1M   => "1Mbps",
+                    BaudRate.Baud500K => "500kbps",
+                    BaudRate.Baud250K => "250kbps",
+                    BaudRate.Baud125K => "125kbps",
+                    BaudRate.Baud100K => "100kbps",
+                    BaudRate.Baud50K  => "50kbps",
+                    BaudRate.Baud83K  => "83kbps",
+                    BaudRate.Baud62K  => "62kbps",
                     _                     => "Unknown",
                 };
                 return "Baud: " + baudRateText;
@@ -231,7 +231,7 @@ namespace CALVATOR.ViewModels
                 int typeIndex = _netConfig.Current.GatewayType switch
                 {
                     GatewayType.Kvaser   => 0,
-                    GatewayType.PeakCan => 1,
+                    GatewayType.Peak => 1,
                     _ => throw new NotSupportedException("Unsupported gateway type"),
                 };
 
@@ -331,7 +331,7 @@ namespace CALVATOR.ViewModels
                         Name = $"vmNode{item.ClaimedAddress}"
                     };
 
-                    if(item.EcuType == EcuTypes.VM)
+                    if(item.EcuType == EcuTypes.ThreeSwitchVM)
                     {
                         subClaimedAddressesItem1.Items.Add(child); // VM3
                         vm3++;

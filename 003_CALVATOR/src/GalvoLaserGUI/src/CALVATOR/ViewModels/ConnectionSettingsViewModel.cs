@@ -168,11 +168,11 @@ namespace CALVATOR.ViewModels
 
             if ((Protocol)_selectedProtocol.Value == Protocol.CanOpen)
             {
-                _availableBaudRates.Add(new Option() { Name = "125kbps", Value = BaudRate._125kbps });
+                _availableBaudRates.Add(new Option() { Name = "125kbps", Value = BaudRate.Baud125K });
             }
 
-            _availableBaudRates.Add(new Option() { Name = "250kbps", Value = BaudRate._250kbps });
-            _availableBaudRates.Add(new Option() { Name = "500kbps", Value = BaudRate._500kbps });
+            _availableBaudRates.Add(new Option() { Name = "250kbps", Value = BaudRate.Baud250K });
+            _availableBaudRates.Add(new Option() { Name = "500kbps", Value = BaudRate.Baud500K });
 
             foreach (Option o in _availableBaudRates)
             {
@@ -191,7 +191,7 @@ namespace CALVATOR.ViewModels
         private void OnConnectClicked()
         {
             _logger.LogInformation("Connection Settings:\n" + Helpers.ConvertInto.TabulatedString(_networkConfig_New));
-            _networkConfig.Update(_networkConfig_New, setNetwork: true);
+            _networkConfig.Update(_networkConfig_New, force: true);
             RequestClose?.Invoke();
         }
 

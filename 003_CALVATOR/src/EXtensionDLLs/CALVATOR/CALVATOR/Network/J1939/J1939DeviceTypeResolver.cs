@@ -41,14 +41,18 @@ namespace CALVATOR.Network.J1939
 
                 var pgnResult = RetryHelper.TryUntilSuccess(
                     action: () => J1939SwitchReaders.ReadSetPGN(gw, config.Address, node.ClaimedAddress),
-                    predicate: r => r.IsSuccess
+                    successCondition: r => r.IsSuccess,
+                    maxAttempts: 5,
+                    delay: TimeSpan.FromMilliseconds(100)
                 );
 
                 if (pgnResult != null && pgnResult.IsSuccess)
                 {
                     var statusResult = RetryHelper.TryUntilSuccess(
                         action: () => J1939SwitchReaders.ReadSwitchModuleStatus(gw, pgnResult.Value.SetPGN, config.Address, node.ClaimedAddress),
-                        predicate: r => r.IsSuccess
+                        successCondition: r => r.IsSuccess,
+                        maxAttempts: 5,
+                        delay: TimeSpan.FromMilliseconds(100)
                     );
                     if (statusResult != null && statusResult.IsSuccess)
                     {

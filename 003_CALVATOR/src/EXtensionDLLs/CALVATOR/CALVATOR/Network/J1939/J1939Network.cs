@@ -2,7 +2,6 @@ using CALVATOR.CommonContracts;
 using CALVATOR.Converters;
 using CALVATOR.Devices;
 using CALVATOR.Models;
-using CALVATOR.Network.CAN;
 using CALVATOR.Plugin;
 using Microsoft.Extensions.Logging;
 using System;
@@ -86,8 +85,8 @@ namespace CALVATOR.Network.J1939
                 var (err, data) = J1939Protocol.RequestPGNAndReadBAMTPResponse(
                        connection: connection,
                        sourceAddress: _configProvider.Current.Address,
-                       targetAddress: address,
-                       pgn: 0xFEDA,
+                       destinationAddress: address,
+                       requestedPGN: 0xFEDA,
                        timeoutMs: 500);
 
 
@@ -111,8 +110,8 @@ namespace CALVATOR.Network.J1939
                         var (resultCode, replyData) = J1939Protocol.RequestPGNAndReadBAMTPResponse(
                              connection: connection,
                              sourceAddress: _configProvider.Current.Address,
-                             targetAddress: address,
-                             pgn: 0xFDC5,
+                             destinationAddress: address,
+                             requestedPGN: 0xFDC5,
                              timeoutMs: 500);
 
                         if (resultCode == CanResultCode.Ok && replyData != null)
@@ -184,8 +183,8 @@ namespace CALVATOR.Network.J1939
             var x = J1939Protocol.RequestPGNAndReadBAMTPResponse(
                        connection: connection,
                        sourceAddress: _configProvider.Current.Address,
-                       targetAddress: (byte)129,
-                       pgn: 0xFEDA,
+                       destinationAddress: (byte)129,
+                       requestedPGN: 0xFEDA,
                        timeoutMs: 400);
 
 
@@ -202,8 +201,8 @@ namespace CALVATOR.Network.J1939
                      connection: connection,
                      sourceAddress: _configProvider.Current.Address,
                      targetAddress: targetAddress,
-                     pgn: 61184,
-                     manufacturerCode: 0xEA,
+                     requestedPGN: 61184,
+                     controlByte: 0xEA,
                      timeoutMs: 400);
 
             if (err == CanResultCode.Ok && resp != null)
@@ -220,8 +219,8 @@ namespace CALVATOR.Network.J1939
                 connection: connection,
                 sourceAddress: _configProvider.Current.Address,
                 targetAddress: targetAddress,
-                pgn: 0xEF00,
-                manufacturerCode: 0xEE,
+                requestedPGN: 0xEF00,
+                controlByte: 0xEE,
                 timeoutMs: 400);
 
             // ——— Read Serial Number (manu. code 238)———
@@ -239,8 +238,8 @@ namespace CALVATOR.Network.J1939
                        connection: connection,
                        sourceAddress: _configProvider.Current.Address,
                        targetAddress: targetAddress,
-                       pgn: 0xEF00,
-                       manufacturerCode: 0xE1,
+                       requestedPGN: 0xEF00,
+                       controlByte: 0xE1,
                        timeoutMs: 400);
 
             if (err == CanResultCode.Ok && resp != null)
