@@ -8,13 +8,13 @@ public static class BaudRateExtensions
 {
     public static Bitrate ToPeakValue(this BaudRate rate) => rate switch
     {
-        BaudRate.Mbit1 => Bitrate.Pcan1000,
-        BaudRate.Kbit500 => Bitrate.Pcan500,
-        BaudRate.Kbit250 => Bitrate.Pcan250,
-        BaudRate.Kbit125 => Bitrate.Pcan125,
-        BaudRate.Kbit100 => Bitrate.Pcan100,
-        BaudRate.Kbit83 => Bitrate.Pcan83,
-        BaudRate.Kbit50 => Bitrate.Pcan50,
+        BaudRate.Baud1M => Bitrate.Pcan1000,
+        BaudRate.Baud500K => Bitrate.Pcan500,
+        BaudRate.Baud250K => Bitrate.Pcan250,
+        BaudRate.Baud125K => Bitrate.Pcan125,
+        BaudRate.Baud100K => Bitrate.Pcan100,
+        BaudRate.Baud83K => Bitrate.Pcan83,
+        BaudRate.Baud50K => Bitrate.Pcan50,
         _ => throw new ArgumentOutOfRangeException(nameof(rate), rate, "Unsupported baud rate")
     };
 }

@@ -95,13 +95,19 @@ namespace CALVATOR.PeakPlugin
         }
 
         public event Action<bool>? OnBusChange;
+        public Func<uint, bool> Filter { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+        public void FlushTx()
+        {
+            Api.Reset(_channel);
+        }
 
         static readonly (PcanStatus Mask, CanBusState State)[] _busStatePriority =
         {
             (PcanStatus.BusOff, CanBusState.BusOff),
-            (PcanStatus.BusPassive, CanBusState.Error),
-            (PcanStatus.BusHeavy, CanBusState.Warning),
-            (PcanStatus.BusLight, CanBusState.FastError)
+            (PcanStatus.BusPassive, CanBusState.PassiveError),
+            (PcanStatus.BusHeavy, CanBusState.BusHeavy),
+            (PcanStatus.BusLight, CanBusState.BusWarning)
         };
 
         public CanBusState BusState()
@@ -112,12 +118,12 @@ namespace CALVATOR.PeakPlugin
                 if ((status & mask) != 0)
                     return state;
             }
-            return CanBusState.Unknown;
+            return CanBusState.BusOn;
         }
 
         public void Close()
         {
-            if (BusState() == CanBusState.Warning)
+            if (BusState() == CanBusState.BusHeavy)
             {
                 Api.Reset(_channel);
             }
@@ -144,18 +150,18 @@ namespace CALVATOR.PeakPlugin
                 _worker.ClearReceiveQueue(q);
                 _worker.MessageAvailable += OnMessageAvailable;
                 _worker.SetFilteringState(q, FilteringState.Disabled, false);
-                return CanResultCode.OK;
+                return CanResultCode.Ok;
             }
             catch (Exception)
             {
-                return CanResultCode.Failure;
+                return CanResultCode.InitialisationFailed;
             }
         }
 
         public (CanResultCode, uint, byte[]) ReceiveMessage(int timeout)
         {
             var result = ReceiveMessage(filter: null, timeout);
-            if(result.Code == CanResultCode.OK && result is not null)
+            if(result.Code == CanResultCode.Ok && result is not null)
                 return (result.Code, (uint)result.Msg.ID, result.Msg.Data);
             return (result.Code, 0, null);
         }
@@ -163,7 +169,7 @@ namespace CALVATOR.PeakPlugin
         public CanReadResult ReceiveMessage(Func<CanMessage, CanResultCode>? filter, int timeoutMs)
         {
             if (_worker is null)
-                return CanReadResult.Error(CanResultCode.Disconnected);
+                return CanReadResult.Error(CanResultCode.NoGateway);
 
             var sw = Stopwatch.StartNew();
 
@@ -185,20 +191,20 @@ namespace CALVATOR.PeakPlugin
                         return CanReadResult.Success(msg);
 
                     CanResultCode code = filter(msg);
-                    if (code == CanResultCode.OK)
+                    if (code == CanResultCode.Ok)
                         return CanReadResult.Success(msg);
-                    if (code == CanResultCode.ClosingConnection)
+                    if (code == CanResultCode.Nack)
                         return CanReadResult.Error(code); 
                 }
             }
 
-            return CanReadResult.Error(CanResultCode.ReceiveTimeout);
+            return CanReadResult.Error(CanResultCode.Timeout);
         }
 
         public CanResultCode SendMessage(uint id, byte[] data, int dlc, bool extended)
         {
             if (_worker == null)
-                return CanResultCode.Disconnected;
+                return CanResultCode.NoGateway;
             var msg = new PcanMessage
             {
                 ID = id,
@@ -207,7 +213,7 @@ namespace CALVATOR.PeakPlugin
                 MsgType = extended ? MessageType.Extended : MessageType.Standard
             };
             PcanStatus status;
-            return _worker.Transmit(msg, out status) ? CanResultCode.OK : CanResultCode.TransmitFailed;
+            return _worker.Transmit(msg, out status) ? CanResultCode.Ok : CanResultCode.WriteFailed;
         }
     }
 

@@ -12,14 +12,12 @@ namespace CALVATOR.KvaserGateway
     {
         public static int ToKvaserValue(this BaudRate rate) => rate switch
         {
-            BaudRate._10 => -1,
-            BaudRate._20 => -2,
-            BaudRate._50 => -3,
-            BaudRate._100 => -4,
-            BaudRate._250 => -5,
-            BaudRate._125 => -8,
-            BaudRate._500 => -6,
-            BaudRate._1000 => -7,
+            BaudRate.Baud50K => -3,
+            BaudRate.Baud100K => -4,
+            BaudRate.Baud250K => -5,
+            BaudRate.Baud125K => -8,
+            BaudRate.Baud500K => -6,
+            BaudRate.Baud1M => -7,
             _ => throw new ArgumentOutOfRangeException(nameof(rate), rate, "Unsupported baud rate")
         };
     }
@@ -43,9 +41,9 @@ namespace CALVATOR.KvaserGateway
                             name = s;
 
                         channels.Add(new CanChannelInfo(
-                            index: ch,
+                            i: ch,
                             name: name,
-                            type: 0
+                            c: 0
                         ));
                     }
                 }
@@ -78,9 +76,9 @@ namespace CALVATOR.KvaserGateway
             long status;
             Canlib.canReadStatus(canHandle, out status);
             if ((status & Canlib.canSTAT_BUS_OFF) != 0)
-                return CanBusState.BUS_OFF;
+                return CanBusState.BusOff;
             else
-                return CanBusState.BUS_ON;
+                return CanBusState.BusOn;
         }
 
         public void Close()
@@ -104,18 +102,18 @@ namespace CALVATOR.KvaserGateway
             Canlib.canSetBusParams(canHandle, _baudRate, 0, 0, 0, 0, 0);
 
             if (Canlib.canBusOn(canHandle) != Canlib.canStatus.canOK)
-                return CanResultCode.INITIALISE_FAILED;
+                return CanResultCode.InitialisationFailed;
 
-            return CanResultCode.OK;
+            return CanResultCode.Ok;
         }
 
-        public (CanResultCode Result, uint Id, byte[]? Data) ReceiveMessage(int timeoutMs)
+        public (CanResultCode error, uint id, byte[] buffer) ReceiveMessage(int timeoutMs)
         {
             byte[] data = new byte[8];
             if (Canlib.canReadWait(canHandle, out int id, data, out int dlc, out int flags, out long timestamp, timeoutMs) == Canlib.canStatus.canOK)
-                return (CanResultCode.OK, (uint)id, data.Take(dlc).ToArray());
+                return (CanResultCode.Ok, (uint)id, data.Take(dlc).ToArray());
             else
-                return (CanResultCode.READ_FAILED, (uint)id, null);
+                return (CanResultCode.ReadFailed, (uint)id, null);
         }
 
         public CanReadResult ReceiveMessage(Func<CanMessage, CanResultCode> filter, int timeoutMs)
@@ -139,7 +137,7 @@ namespace CALVATOR.KvaserGateway
                     if ((flags & Canlib.canMSG_ERROR_FRAME) != 0)
                     {
                         BusActive = false;
-                        return CanReadResult.Error(CanResultCode.BUS_OFF);
+                        return CanReadResult.Error(CanResultCode.ErrorFrame);
                     }
 
                     byte[]? frameData = dlc > 0 ? data.Take(dlc).ToArray() : null;
@@ -156,10 +154,10 @@ namespace CALVATOR.KvaserGateway
 
                     var filterResult = filter(message);
 
-                    if (filterResult == CanResultCode.OK)
+                    if (filterResult == CanResultCode.Ok)
                         return CanReadResult.Success(message);
 
-                    if (filterResult == CanResultCode.FILTER_MISMATCH)
+                    if (filterResult == CanResultCode.Nack)
                         return CanReadResult.Error(filterResult);
                 }
                 else if (status != Canlib.canStatus.canERR_NOMSG)
@@ -174,9 +172,9 @@ namespace CALVATOR.KvaserGateway
         public CanResultCode SendMessage(uint id, byte[] data, int dlc, bool extended)
         {
             if (Canlib.canWriteWait(canHandle, (int)id, data, dlc, extended ? Canlib.canMSG_EXT : 0, 50) != Canlib.canStatus.canOK)
-                return CanResultCode.SEND_FAILED;
+                return CanResultCode.WriteFailed;
 
-            return CanResultCode.OK;
+            return CanResultCode.Ok;
         }
 
         public IReadOnlyList<CanChannelInfo> FindChannels()
@@ -196,9 +194,9 @@ namespace CALVATOR.KvaserGateway
                             name = s;
 
                         channels.Add(new CanChannelInfo(
-                            index: ch,
+                            i: ch,
                             name: name,
-                            type: 0
+                            c: 0
                         ));
                     }
                 }
@@ -240,9 +238,9 @@ namespace CALVATOR.KvaserGateway
                             name = s;
 
                         channels.Add(new CanChannelInfo(
-                            index: ch,
+                            i: ch,
                             name: name,
-                            type: 0
+                            c: 0
                         ));
                     }
                 }

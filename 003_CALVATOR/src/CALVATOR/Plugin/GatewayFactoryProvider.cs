@@ -2,6 +2,7 @@ using CALVATOR.CommonContracts;
 using CALVATOR.Models;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Controls;
@@ -26,8 +27,8 @@ namespace CALVATOR.Plugin
         {
             return type switch
             {
-                GatewayType.Kvaser => "..\\plugins\\KvaserGateway.dll",
-                GatewayType.Peak => "..\\plugins\\PeakGateway.dll",
+                GatewayType.Kvaser => Path.Combine("..", "plugins", "KvaserGateway.dll"),
+                GatewayType.Peak => Path.Combine("..", "plugins", "PeakGateway.dll"),
                 _ => null
             };
         }

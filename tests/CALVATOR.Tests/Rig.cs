@@ -1,0 +1,37 @@
+using CALVATOR.CommonContracts;
+using CALVATOR.Models;
+using CALVATOR.Network;
+using CALVATOR.Plugin;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CALVATOR.Tests;
+
+/// <summary>Joins the app's own classes the way its container does, over the plug-ins built into ..\plugins.</summary>
+public static class Rig
+{
+    public const uint KvaserChannel0 = 0;
+    public const uint PeakChannel0 = 0x51;
+
+    public static NetworkConfigProvider Config(GatewayType type, uint channel, Protocol protocol = Protocol.J1939, byte address = 0xF8)
+    {
+        var provider = new NetworkConfigProvider(Path.Combine(Path.GetTempPath(), $"calvator-{Guid.NewGuid():N}.json"), new TestLogger<NetworkConfigProvider>());
+        provider.Update(new NetworkConfig { GatewayType = type, Channel = channel, Protocol = protocol, BaudRate = BaudRate.Baud250K, Address = address });
+        return provider;
+    }
+
+    public static GatewayFactoryProvider Gateways(INetworkConfigProvider config)
+    {
+        var gateways = new GatewayFactoryProvider(config);
+        gateways.LoadPlugins([GatewayType.Kvaser, GatewayType.Peak]);
+        return gateways;
+    }
+
+    /// <summary>A gateway made as the app makes it: the configured one, initialised.</summary>
+    public static ICanGateway Open(GatewayType type, uint channel)
+    {
+        var gateway = Gateways(Config(type, channel)).CreateConfiguredGateway();
+        Assert.Equal(CanResultCode.Ok, gateway.Initialise());
+        return gateway;
+    }
+}
