@@ -1,7 +1,12 @@
 using CALVATOR.CommonContracts;
+using CALVATOR.Devices.DeviceUtilities;
+using CALVATOR.Helpers;
 using CALVATOR.Models;
 using CALVATOR.Network;
+using CALVATOR.Network.CanOpen;
+using CALVATOR.Network.J1939;
 using CALVATOR.Plugin;
+using Microsoft.Extensions.DependencyInjection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -25,6 +30,36 @@ public static class Rig
         var gateways = new GatewayFactoryProvider(config);
         gateways.LoadPlugins([GatewayType.Kvaser, GatewayType.Peak]);
         return gateways;
+    }
+
+    /// <summary>The app's non-UI services, registered as App.ConfigureServices registers them, with the plug-ins loaded.</summary>
+    public static ServiceProvider Services(INetworkConfigProvider config)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton(config);
+        services.AddSingleton<INetworkFactory, NetworkProvider>();
+        services.AddSingleton<J1939DeviceTypeResolver>();
+        services.AddSingleton<CanOpenDeviceTypeResolver>();
+        services.AddTransient<IDeviceService<SwitchPackConfigModel>, VmSwitchJ1939>();
+        services.AddTransient<IDeviceService<SwitchPackConfigModel>, VmSwitchCanOpen>();
+        services.AddSingleton<IGatewayFactoryProvider, GatewayFactoryProvider>();
+        services.AddTransient<IDeviceServiceRouter<SwitchPackConfigModel>, DeviceServiceRouter<SwitchPackConfigModel>>();
+        var provider = services.BuildServiceProvider();
+        provider.GetRequiredService<IGatewayFactoryProvider>().LoadPlugins([GatewayType.Kvaser, GatewayType.Peak]);
+        return provider;
+    }
+
+    public static bool Eventually(Func<bool> condition, int timeoutMs)
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.ElapsedMilliseconds > timeoutMs)
+                return false;
+            Thread.Sleep(50);
+        }
+        return true;
     }
 
     /// <summary>A gateway made as the app makes it: the configured one, initialised.</summary>

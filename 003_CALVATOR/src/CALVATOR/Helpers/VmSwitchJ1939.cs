@@ -20,7 +20,14 @@ namespace CALVATOR.Helpers
         private readonly INetworkConfigProvider _networkConfigProvider;
         private readonly ILogger<VmSwitchJ1939> _logger;
 
-        public List<string> Problems { get; set; }
+        public List<string> Problems { get; set; } = new();
+
+        public VmSwitchJ1939(IGatewayFactoryProvider gatewayFactory, INetworkConfigProvider networkConfigProvider, ILogger<VmSwitchJ1939> logger)
+        {
+            _gatewayFactory = gatewayFactory;
+            _networkConfigProvider = networkConfigProvider;
+            _logger = logger;
+        }
 
         // ReadConfiguration
         public ConfigDataReadRequestResult<SwitchPackConfigModel> ReadConfiguration(CANNodeModel model)

@@ -110,7 +110,7 @@ public class J1939ClaimManager
                         break;
                     }
 
-                    ReadAddressClaims(addressToTry);
+                    ReadAddressClaims(ref addressToTry);
                 }
             }
 
@@ -151,7 +151,7 @@ public class J1939ClaimManager
                                     break;
                                 }
 
-                                ReadAddressClaims(addressToTry);
+                                ReadAddressClaims(ref addressToTry);
                             }
                         }
 
@@ -169,7 +169,7 @@ public class J1939ClaimManager
         Stop();
     }
 
-    private void ReadAddressClaims(byte addressToTry)
+    private void ReadAddressClaims(ref byte addressToTry)
     {
         CanResultCode Filter(CanMessage msg)
         {
