@@ -3,6 +3,7 @@
 // and applies what is written to it. J1939: address claim, requests for proprietary settings by control
 // byte (PGN 0xEF00), the module status on its status PGN, the software identification by BAM, and
 // mode and setting writes answered with a positive or negative acknowledgement (PGN 0xE800).
+// CANopen (when it has a node ID): see SwitchModule.CanOpen.cs.
 using VirtualCan;
 
 namespace SwitchModule;
@@ -13,6 +14,12 @@ public class SwitchModuleSettings
     public ulong Name { get; set; }
     public byte Address { get; set; } = 0x80;
     public string SoftwareIdentification { get; set; } = "\u0002VOCM*1.0.0*";
+
+    // CANopen identity: a node ID of 0 leaves the CANopen side off
+    public byte NodeId { get; set; }
+    public uint VendorId { get; set; } = 0x0555;
+    public string DeviceName { get; set; } = "NextGenVM";
+    public uint SoftwareVersion { get; set; } = 0x00010000;
 
     // Settings
     public byte ProgrammedAddress { get; set; } = 0x80;
@@ -30,7 +37,7 @@ public class SwitchModuleSettings
     public byte AutoSleep { get; set; }
     public byte Orientation { get; set; }
 
-    /// <summary>Control bytes whose writes the module refuses.</summary>
+    /// <summary>J1939 control bytes, or CANopen sub-indexes of 0x2000, whose writes the module refuses.</summary>
     public HashSet<byte> Refused { get; set; } = [];
 }
 
@@ -52,6 +59,8 @@ public sealed partial class SwitchModule : IDisposable
         Settings = settings;
         _port = VirtualCanBus.Open(channel);
         SendAddressClaim();
+        if (settings.NodeId != 0)
+            BootUp();
         _loop = Task.Run(Run);
     }
 
@@ -64,14 +73,22 @@ public sealed partial class SwitchModule : IDisposable
 
     private void Run()
     {
+        var heartbeat = System.Diagnostics.Stopwatch.StartNew();
         while (!_cts.IsCancellationRequested)
         {
+            if (Settings.NodeId != 0 && heartbeat.ElapsedMilliseconds >= HeartbeatMs)
+            {
+                heartbeat.Restart();
+                SendHeartbeat();
+            }
             if (!_port.TryRead(out var frame, 20))
                 continue;
             lock (Settings)
             {
                 if (frame.Extended)
                     OnJ1939(frame);
+                else if (Settings.NodeId != 0)
+                    OnCanOpen(frame);
             }
         }
     }

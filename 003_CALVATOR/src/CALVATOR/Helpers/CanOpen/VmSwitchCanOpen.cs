@@ -23,6 +23,13 @@ namespace CALVATOR.Helpers
         private readonly ILogger<VmSwitchCanOpen> _logger;
         public List<string> Problems { get; set; } = new();
 
+        public VmSwitchCanOpen(IGatewayFactoryProvider gatewayFactory, INetworkConfigProvider networkConfigProvider, ILogger<VmSwitchCanOpen> logger)
+        {
+            _gatewayFactory = gatewayFactory;
+            _networkConfigProvider = networkConfigProvider;
+            _logger = logger;
+        }
+
         public ConfigDataReadRequestResult<SwitchPackConfigModel> ReadConfiguration(CANNodeModel model)
         {
             var canAdapter = _gatewayFactory.CreateConfiguredGateway();
