@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using CALVATOR.CommonContracts;
 using CALVATOR.Devices;
-using CALVATOR.Devices.DeviceUtilities;
 using CALVATOR.Helpers;
 using CALVATOR.Models;
 using CALVATOR.Network;
@@ -31,9 +30,6 @@ public class J1939Tests
         AutoSleep = 1,
         Orientation = 1,
     };
-
-    private static IDeviceService<SwitchPackConfigModel> Service(ServiceProvider services)
-        => services.GetRequiredService<IDeviceServiceRouter<SwitchPackConfigModel>>().GetService();
 
     [Fact]
     public void ConnectFindsTheModuleAndRemovesItOnceItIsDetached()
@@ -104,7 +100,7 @@ public class J1939Tests
         using var services = Rig.Services(Rig.Config(GatewayType.Kvaser, Rig.KvaserChannel0));
         using var module = new SwitchModule.SwitchModule(0, SixSwitchModule());
 
-        var result = Service(services).ReadConfiguration(new CANNodeModel { ClaimedAddress = 0x80, Protocol = Protocol.J1939 });
+        var result = Rig.Service(services).ReadConfiguration(new CANNodeModel { ClaimedAddress = 0x80, Protocol = Protocol.J1939 });
 
         Assert.Equal(CanResultCode.Ok, result.Result);
         var m = result.Value;
@@ -125,7 +121,7 @@ public class J1939Tests
         var settings = SixSwitchModule();
         settings.Refused = [0xEA, 0xE1, 0xCC, 0x84];   // what is not changed must not be written
         using var module = new SwitchModule.SwitchModule(0, settings);
-        var service = Service(services);
+        var service = Rig.Service(services);
         var node = new CANNodeModel { ClaimedAddress = 0x80, Protocol = Protocol.J1939 };
         var model = service.ReadConfiguration(node).Value;
 
@@ -151,7 +147,7 @@ public class J1939Tests
         var settings = SixSwitchModule();
         settings.Refused = [0x85];
         using var module = new SwitchModule.SwitchModule(0, settings);
-        var service = Service(services);
+        var service = Rig.Service(services);
         var node = new CANNodeModel { ClaimedAddress = 0x80, Protocol = Protocol.J1939 };
         var model = service.ReadConfiguration(node).Value;
         model.VmDefaultIntensityBacklight = 10;
@@ -167,7 +163,7 @@ public class J1939Tests
     {
         using var services = Rig.Services(Rig.Config(GatewayType.Kvaser, Rig.KvaserChannel0));
 
-        var result = Service(services).ReadConfiguration(new CANNodeModel { ClaimedAddress = 0x42, Protocol = Protocol.J1939 });
+        var result = Rig.Service(services).ReadConfiguration(new CANNodeModel { ClaimedAddress = 0x42, Protocol = Protocol.J1939 });
 
         Assert.Equal(CanResultCode.Timeout, result.Result);
     }

@@ -50,6 +50,10 @@ public static class Rig
         return provider;
     }
 
+    /// <summary>The device service the app's router picks for the configured protocol.</summary>
+    public static IDeviceService<SwitchPackConfigModel> Service(ServiceProvider services)
+        => services.GetRequiredService<IDeviceServiceRouter<SwitchPackConfigModel>>().GetService();
+
     public static bool Eventually(Func<bool> condition, int timeoutMs)
     {
         var watch = System.Diagnostics.Stopwatch.StartNew();

@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 
 public class DeviceRepository
 {
-    private INetwork _network;
+    private INetwork? _network;
     private readonly ILogger<DeviceRepository> _logger;
     private readonly INetworkConfigProvider _netConfig;
     private readonly INetworkFactory _networkFactory;
@@ -25,7 +25,29 @@ public class DeviceRepository
         _logger = logger;
         _netConfig = config;
         _networkFactory = networkFactory;
-        _network = _networkFactory.ObtainNetworkHandler(config);
+        FollowNetwork();
+
+        // A connected network is followed again once it disconnects (OnDisconnected)
+        if (config is NetworkConfigProvider provider)
+        {
+            provider.OnChanged += () =>
+            {
+                if (!_network!.IsConnected)
+                    FollowNetwork();
+            };
+        }
+    }
+
+    private void FollowNetwork()
+    {
+        if (_network is not null)
+        {
+            _network.DeviceDiscovered -= OnDeviceDiscovered;
+            _network.DeviceRemoved -= OnDeviceRemoved;
+            _network.Disconnected -= OnDisconnected;
+        }
+
+        _network = _networkFactory.ObtainNetworkHandler(_netConfig);
         _network.DeviceDiscovered += OnDeviceDiscovered;
         _network.DeviceRemoved += OnDeviceRemoved;
         _network.Disconnected += OnDisconnected;
@@ -38,10 +60,7 @@ public class DeviceRepository
             ClearList();
         });
 
-        _network = _networkFactory.ObtainNetworkHandler(_netConfig);
-        _network.DeviceDiscovered += OnDeviceDiscovered;
-        _network.DeviceRemoved += OnDeviceRemoved;
-        _network.Disconnected += OnDisconnected;
+        FollowNetwork();
     }
 
     private void OnDeviceDiscovered(CANNodeModel device)

@@ -94,6 +94,12 @@ public class J1939ClaimManager
         var addressToTry = _programmedAddress;
         while (!token.IsCancellationRequested)
         {
+            // A scan forgets the active claims, so every module is found and read again
+            if (_queue.TryTake(out string? item) && item == "scan")
+            {
+                _activeClaims.Clear();
+            }
+
             _gateway.Initialise();
 
             if (!token.WaitHandle.WaitOne(300))

@@ -61,6 +61,11 @@ namespace CALVATOR.Network.CanOpen
 
         public override void Discover()
         {
+            // Start on a running scanner forgets the nodes found, so each is found and read again
+            if (_cts != null)
+            {
+                _nodeScanner.Start(_cts.Token);
+            }
         }
 
         public override async Task<ObservableCollection<CANNodeModel>> EnumerateDevicesAsync()

@@ -228,14 +228,9 @@ namespace CALVATOR.ViewModels
                 if (!IsConnected())
                     return "Device: -";
 
-                int typeIndex = _netConfig.Current.GatewayType switch
-                {
-                    GatewayType.Kvaser   => 0,
-                    GatewayType.Peak => 1,
-                    _ => throw new NotSupportedException("Unsupported gateway type"),
-                };
+                var gateway = _gateways.GetAvailableGateways().FirstOrDefault(g => g.Type == _netConfig.Current.GatewayType);
 
-                foreach(CanChannelInfo ch in _gateways.GetAvailableGateways()[typeIndex].Channels)
+                foreach(CanChannelInfo ch in gateway?.Channels ?? [])
                 {
                     if(ch.Num == _netConfig.Current.Channel)
                         return "Device: " + ch.Name;
@@ -437,6 +432,7 @@ namespace CALVATOR.ViewModels
 
         private void OnScanCommand()
         {
+            _networkObject?.Discover();
         }
         #endregion
 
