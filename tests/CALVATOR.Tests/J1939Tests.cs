@@ -36,7 +36,9 @@ public class J1939Tests
     {
         var config = Rig.Config(GatewayType.Peak, Rig.PeakChannel0);
         using var services = Rig.Services(config);
-        var module = new SwitchModule.SwitchModule(0, SixSwitchModule());
+        var settings = SixSwitchModule();
+        settings.Name |= 5UL << 49 | 2UL << 60;   // vehicle system 5, industry group 2, where J1939 puts them
+        var module = new SwitchModule.SwitchModule(0, settings);
         var network = services.GetRequiredService<INetworkFactory>().ObtainNetworkHandler(config);
         var found = new TaskCompletionSource<CANNodeModel>();
         var removed = new TaskCompletionSource<byte>();
@@ -50,6 +52,7 @@ public class J1939Tests
             Assert.Equal((0x80, 0x80, EcuTypes.SixSwitchVM, 4321), (node.ClaimedAddress, node.ProgrammedAddress, node.EcuType, node.SerialNumber));
             Assert.EndsWith("VOCM*2.1.0*", node.SW_Version);
             Assert.Equal(0xF8, config.Current.Address);
+            Assert.Equal((5, 2, settings.Name), (node.Name.VehicleSystem, node.Name.IndustryGroup, node.Name.Value));
 
             module.Dispose();
             Assert.True(removed.Task.Wait(10000));
@@ -156,6 +159,40 @@ public class J1939Tests
         Assert.Equal(ConfigurationCodes.Failed, service.WriteConfiguration(node, model));
         Assert.Contains("control byte 133", Assert.Single(service.Problems));
         Assert.Equal((200, 0, 0x01), (settings.DefaultBacklightIntensity, settings.AutoSleep, settings.Mode));
+    }
+
+    [Fact]
+    public void ABroadcastWhoseDataNeverComesEndsInTimeout()
+    {
+        var tool = Rig.Open(GatewayType.Kvaser, Rig.KvaserChannel0);
+        var module = Rig.Open(GatewayType.Peak, Rig.PeakChannel0);
+        var announce = Task.Run(() =>
+        {
+            var (code, _, _) = module.ReceiveMessage(2000);
+            if (code == CanResultCode.Ok)   // the request: announce 9 bytes in 2 packets, and send none
+                module.SendMessage(0x1CECFF80, [0x20, 9, 0, 2, 0xFF, 0xDA, 0xFE, 0x00], 8, true);
+        });
+        try
+        {
+            var (result, data) = J1939Protocol.RequestPGNAndReadBAMTPResponse(tool, 0xF8, 0x80, 0xFEDA, 400);
+
+            Assert.True(announce.Wait(3000));
+            Assert.Equal((CanResultCode.Timeout, null), (result, data));
+        }
+        finally
+        {
+            tool.Close();
+            module.Close();
+        }
+    }
+
+    [Fact]
+    public void TheStatusMessageCarriesTwelveChannelsAheadOfTheBrightness()
+    {
+        Assert.True(J1939SwitchMessageDecoders.DecodeSwitchStatusMessage([0x00, 0x01, 0b11_10_01_00, 0x00, 0b01_01_01_01, 50, 0xFF, 0xFF], out var status));
+
+        Assert.Equal((DeviceType.SixSwitches, DeviceMode.RunMode, 50), (status.Type, status.Mode, status.Brightness));
+        Assert.Equal([3, 2, 1, 0, 0, 0, 0, 0, 1, 1, 1, 1], status.ChannelStatus.Select(c => (int)c));
     }
 
     [Fact]

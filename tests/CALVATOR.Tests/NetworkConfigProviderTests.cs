@@ -33,4 +33,21 @@ public class NetworkConfigProviderTests : IDisposable
         Assert.Equal(new NetworkConfig { GatewayType = GatewayType.Peak, Protocol = Protocol.J1939, BaudRate = BaudRate.Baud250K }, provider.Current);
         Assert.Contains(logger.Entries, e => e.Level == LogLevel.Error);
     }
+
+    [Fact]
+    public void ASettingsFileThatCannotBeWrittenOrReadIsLoggedAndTheDefaultsStay()
+    {
+        var logger = new TestLogger<NetworkConfigProvider>();
+        new NetworkConfigProvider(Path.Combine(_file, "missing", "settings.json"), logger).Save(new NetworkConfig { Channel = 1 });
+        Assert.Single(logger.Entries, e => e.Level == LogLevel.Error);
+
+        File.WriteAllText(_file, "{\"Channel\": 1}");
+        using (new FileStream(_file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            var provider = new NetworkConfigProvider(_file, logger);
+
+            Assert.Equal(0U, provider.Current.Channel);
+            Assert.Equal(2, logger.Entries.Count(e => e.Level == LogLevel.Error));
+        }
+    }
 }

@@ -127,6 +127,7 @@ namespace CALVATOR.Network.J1939
 
                 if (dataResult == CanResultCode.Ok)
                     return (dataResult, data);
+                result = dataResult;
             }
 
             return (result, null);

@@ -72,7 +72,7 @@ namespace CALVATOR.Network.J1939
                 int byteIndex = i / 4; // 4 channels per byte
                 int bitOffset = i % 4;
                 int shift = 6 - (bitOffset * 2); // Higher-order bits first
-                byte raw = (byte)((data[byteIndex + 3] >> shift) & 0b11);
+                byte raw = (byte)((data[byteIndex + 2] >> shift) & 0b11);
                 channelStatus[i] = (LogicalChannelStatus)raw;
             }
 

@@ -58,6 +58,10 @@ namespace CALVATOR.Models
             {
                 _logger.LogError("Error Saving Network Config File. UnauthorizedAccessException. {0}", e.Message);
             }
+            catch (IOException e)
+            {
+                _logger.LogError("Error Saving Network Config File. IOException. {0}", e.Message);
+            }
             catch (ArgumentException e)
             {
                 _logger.LogError("Error Saving Network Config File. ArgumentException. {0}", e.Message);
@@ -81,6 +85,10 @@ namespace CALVATOR.Models
                 catch (UnauthorizedAccessException e)
                 {
                     _logger.LogError("Error Loading Network Config File. UnauthorizedAccessException. {0}", e.Message);
+                }
+                catch (IOException e)
+                {
+                    _logger.LogError("Error Loading Network Config File. IOException. {0}", e.Message);
                 }
                 catch (ArgumentNullException e)
                 {

@@ -28,8 +28,8 @@ namespace CALVATOR.Network.J1939
             name |= ((ulong)(EcuInstance & 0x7)) << 32;                        // Bits 32–34
             name |= ((ulong)(FunctionInstance & 0x1F)) << 35;                  // Bits 35–39
             name |= ((ulong)(Function & 0xFF)) << 40;                          // Bits 40–47
-            name |= ((ulong)(VehicleSystem & 0x7F)) << 48;                     // Bits 48–54
-            name |= ((ulong)(IndustryGroup & 0x7)) << 56;                      // Bits 56–58
+            name |= ((ulong)(VehicleSystem & 0x7F)) << 49;                     // Bits 49–55
+            name |= ((ulong)(IndustryGroup & 0x7)) << 60;                      // Bits 60–62
             name |= ((ulong)(ArbitraryAddressCapable & 0x1)) << 63;            // Bit 63
             return name;
         }
@@ -48,8 +48,8 @@ namespace CALVATOR.Network.J1939
                 EcuInstance = (byte)((raw >> 32) & 0x7),
                 FunctionInstance = (byte)((raw >> 35) & 0x1F),
                 Function = (byte)((raw >> 40) & 0xFF),
-                VehicleSystem = (byte)((raw >> 48) & 0x7F),
-                IndustryGroup = (byte)((raw >> 56) & 0x7),
+                VehicleSystem = (byte)((raw >> 49) & 0x7F),
+                IndustryGroup = (byte)((raw >> 60) & 0x7),
                 ArbitraryAddressCapable = (byte)((raw >> 63) & 0x1)
             };
         }
