@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+
+namespace CALVATOR.Views;
+public partial class VMModuleMulti : UserControl
+{
+    public VMModuleMulti()
+    {
+        this.InitializeComponent();
+    }
+}
