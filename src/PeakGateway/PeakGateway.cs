@@ -178,13 +178,13 @@ namespace CALVATOR.PeakPlugin
                 int remaining = timeoutMs - (int)sw.ElapsedMilliseconds;
                 if (_messageQueue.TryTake(out var pcanMsg, remaining))
                 {
-                    byte[] data = new byte[pcanMsg.Item1.DLC];
-                    Array.Copy((byte[])pcanMsg.Item1.Data, data, (int)pcanMsg.Item1.DLC);
+                    byte[] data = new byte[pcanMsg.Message.DLC];
+                    Array.Copy((byte[])pcanMsg.Message.Data, data, (int)pcanMsg.Message.DLC);
                     var msg = new BasicCanMessage
                     {
                         Data = data,
-                        ID = (int)pcanMsg.Item1.ID,
-                        TimeStamp = (long)pcanMsg.Item2
+                        ID = (int)pcanMsg.Message.ID,
+                        TimeStamp = (long)pcanMsg.Timestamp
                     };
 
                     if (filter is null)
@@ -217,11 +217,11 @@ namespace CALVATOR.PeakPlugin
         }
     }
 
-    internal record struct ReceivedPcan(PcanMessage Item1, ulong Item2)
+    internal record struct ReceivedPcan(PcanMessage Message, ulong Timestamp)
     {
         public static implicit operator (PcanMessage, ulong)(ReceivedPcan value)
         {
-            return (value.Item1, value.Item2);
+            return (value.Message, value.Timestamp);
         }
 
         public static implicit operator ReceivedPcan((PcanMessage, ulong) value)

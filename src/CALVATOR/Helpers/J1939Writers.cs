@@ -21,14 +21,14 @@ namespace CALVATOR.Helpers
         /// <summary>
         /// Changes the device mode to either Configuration or Normal mode.
         /// </summary>
-        public static CanResultCode ChangeMode(ICanGateway gateway, byte sourceAddress, byte destinationAddresss, DeviceMode mode)
+        public static CanResultCode ChangeMode(ICanGateway gateway, byte sourceAddress, byte destinationAddress, DeviceMode mode)
         {
             if (gateway is null) throw new ArgumentNullException(nameof(gateway));
 
             // Byte Layout: [Mode] [0xFF x 7]
             byte[] payload = [(byte)mode, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF];
 
-            return J1939Protocol.WritePGNReadAck(gateway, sourceAddress, destinationAddresss, 0xEF00, payload);
+            return J1939Protocol.WritePGNReadAck(gateway, sourceAddress, destinationAddress, 0xEF00, payload);
         }
     }
 }

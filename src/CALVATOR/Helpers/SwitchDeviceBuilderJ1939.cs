@@ -96,7 +96,7 @@ namespace CALVATOR.Helpers
                 J1939SwitchReaders.ReadSwitchOrientation,
                 (d, val) => d.VmOrientation = val);
 
-        public SwitchDeviceBuilderJ1939 ReadSwitchAutoSlep() =>
+        public SwitchDeviceBuilderJ1939 ReadSwitchAutoSleep() =>
             BindField(
                 J1939SwitchReaders.ReadSwitchAutoSleep,
                 (d, val) => d.VmAutoSleepEnabled = val);

@@ -50,7 +50,7 @@ namespace CALVATOR.Helpers
                 .ReadDefaultLEDBrightness()
                 .ReadDefaultLEDFuncBrightness()
                 .ReadSwitchBacklightLEDStatus()
-                .ReadSwitchAutoSlep()
+                .ReadSwitchAutoSleep()
                 .ReadSwitchOrientation()
                 .Build();
 

@@ -38,8 +38,8 @@ public class SwitchConfigModel : ChangeTrackingModelBase
         set => BackLightLEDChannel2 = value ? BacklightLEDStatus.SetBacklight : BacklightLEDStatus.ClearLED;
     }
 
-    public SwitchConfigModel(int v)
+    public SwitchConfigModel(int number)
     {
-        Number = v;
+        Number = number;
     }
 }

@@ -12,22 +12,22 @@ using CALVATOR.Network.CanOpen;
 public class NetworkProvider : INetworkFactory
 {
     private readonly Dictionary<Protocol, INetwork> _networks = new Dictionary<Protocol, INetwork>();
-    private IGatewayFactoryProvider gatewayFact;
+    private IGatewayFactoryProvider _gatewayFactory;
     private readonly ILogger<NetworkProvider> _logger;
-    private readonly J1939DeviceTypeResolver _j1939Judge;
-    private readonly CanOpenDeviceTypeResolver _canOpenJudge;
+    private readonly J1939DeviceTypeResolver _j1939DeviceResolver;
+    private readonly CanOpenDeviceTypeResolver _canOpenDeviceResolver;
     private object _networkLock = new object();
 
     public NetworkProvider(
-        IGatewayFactoryProvider fact,
+        IGatewayFactoryProvider gatewayFactory,
         ILogger<NetworkProvider> logger,
-        J1939DeviceTypeResolver j1939Judge,
-        CanOpenDeviceTypeResolver canOpenJudge)
+        J1939DeviceTypeResolver j1939DeviceResolver,
+        CanOpenDeviceTypeResolver canOpenDeviceResolver)
     {
-        this.gatewayFact = fact;
+        this._gatewayFactory = gatewayFactory;
         _logger = logger;
-        _j1939Judge = j1939Judge;
-        _canOpenJudge = canOpenJudge;
+        _j1939DeviceResolver = j1939DeviceResolver;
+        _canOpenDeviceResolver = canOpenDeviceResolver;
     }
 
     public INetwork ObtainNetworkHandler(INetworkConfigProvider configProvider)
@@ -41,8 +41,8 @@ public class NetworkProvider : INetworkFactory
             {
                 network = protocol switch
                 {
-                    Protocol.CanOpen => new CanOpenNetwork(configProvider, gatewayFact, _canOpenJudge),
-                    Protocol.J1939 => new J1939Network(configProvider, gatewayFact, _j1939Judge),
+                    Protocol.CanOpen => new CanOpenNetwork(configProvider, _gatewayFactory, _canOpenDeviceResolver),
+                    Protocol.J1939 => new J1939Network(configProvider, _gatewayFactory, _j1939DeviceResolver),
                     _ => throw new ArgumentException("Uknown network type.")
                 };
                 _networks.Add(configProvider.Current.Protocol, network);

@@ -7,12 +7,12 @@ namespace CALVATOR.Plugin
 {
     public class AvailableGatewayInfoSnapshot : IAvailableGatewayInfoSnapshot
     {
-        private readonly IGatewayFactoryProvider _fact;
+        private readonly IGatewayFactoryProvider _factory;
         private IReadOnlyList<GatewayInfo> _availableGateways = null;
         private readonly object _sync = new();
         public AvailableGatewayInfoSnapshot(IGatewayFactoryProvider factory)
         {
-            _fact = factory;
+            _factory = factory;
         }
         public IReadOnlyList<GatewayInfo>? GetAvailableGateways()
         {
@@ -24,7 +24,7 @@ namespace CALVATOR.Plugin
         {
             lock (_sync)
             {
-                _availableGateways = _fact.FindAllChannels();
+                _availableGateways = _factory.FindAllChannels();
             }
         }
         public void Invalidate()

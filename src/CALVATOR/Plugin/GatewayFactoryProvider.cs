@@ -33,21 +33,21 @@ namespace CALVATOR.Plugin
             };
         }
 
-        public void LoadPlugins(List<GatewayType> type)
+        public void LoadPlugins(List<GatewayType> types)
         {
-            foreach (GatewayType t in type)
+            foreach (GatewayType t in types)
             {
-                List<IGatewayPlugin>? plugin = null;
+                List<IGatewayPlugin>? plugins = null;
                 switch (t)
                 {
                     case GatewayType.Kvaser:
-                        plugin = PluginLoader.LoadPlugin([
+                        plugins = PluginLoader.LoadPlugin([
                                     GetPluginPath(t)
                                 ]);
 
                             break;
                     case GatewayType.Peak:
-                            plugin = PluginLoader.LoadPlugin([
+                            plugins = PluginLoader.LoadPlugin([
                                     GetPluginPath(t)
                                 ]);
 
@@ -56,7 +56,7 @@ namespace CALVATOR.Plugin
                         break;
                 }
 
-                var p = plugin?.FirstOrDefault(); // Works for null or empty lists
+                var p = plugins?.FirstOrDefault(); // Works for null or empty lists
                 var f = p?.GetFactory();
 
                 if (p is not null)// Dictionary for creating Gateways

@@ -12,17 +12,17 @@ namespace CALVATOR.Services
         private readonly IServiceProvider _serviceProvider;
 
         // Maps device type to the VM’s Type
-        private readonly Dictionary<string, Type> _ViewModelDictionary;
+        private readonly Dictionary<string, Type> _viewModelDictionary;
 
         public DeviceViewModelFactory(IServiceProvider serviceProvider)
         {
             _serviceProvider = serviceProvider;
-            _ViewModelDictionary = new Dictionary<string, Type>();
+            _viewModelDictionary = new Dictionary<string, Type>();
         }
 
         public ViewModelBase? Create(CANNodeModel node)
         {
-            if (!_ViewModelDictionary.TryGetValue("Switch", out var viewModelType))
+            if (!_viewModelDictionary.TryGetValue("Switch", out var viewModelType))
                 return null;
 
             var factoryType = typeof(Func<,>).MakeGenericType(typeof(CANNodeModel), viewModelType);
@@ -32,7 +32,7 @@ namespace CALVATOR.Services
 
         public void Register<TViewModel>(string name)
         {
-            _ViewModelDictionary[name] = typeof(TViewModel);
+            _viewModelDictionary[name] = typeof(TViewModel);
         }
     }
 }

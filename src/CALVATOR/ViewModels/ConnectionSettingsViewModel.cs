@@ -43,7 +43,7 @@ namespace CALVATOR.ViewModels
         private Option? _selectedProtocol;
         private Option? _selectedAddress;
 
-        private NetworkConfig _networkConfig_New;
+        private NetworkConfig _newNetworkConfig;
 
         public ConnectionSettingsViewModel(DeviceRepository data,
             IServiceProvider services,
@@ -55,16 +55,16 @@ namespace CALVATOR.ViewModels
             _navigator = services.GetRequiredService<INavigationService>();
             _network = network;
             _networkConfig = services.GetRequiredService<INetworkConfigProvider>();
-            _networkConfig_New = new NetworkConfig();
+            _newNetworkConfig = new NetworkConfig();
             _services = services;
             _logger = logger;
             _gateways = gateways;
 
-            _networkConfig_New.GatewayType = _networkConfig.Current.GatewayType;
-            _networkConfig_New.Channel = _networkConfig.Current.Channel;
-            _networkConfig_New.BaudRate = _networkConfig.Current.BaudRate;
-            _networkConfig_New.Protocol = _networkConfig.Current.Protocol;
-            _networkConfig_New.Address = _networkConfig.Current.Address;
+            _newNetworkConfig.GatewayType = _networkConfig.Current.GatewayType;
+            _newNetworkConfig.Channel = _networkConfig.Current.Channel;
+            _newNetworkConfig.BaudRate = _networkConfig.Current.BaudRate;
+            _newNetworkConfig.Protocol = _networkConfig.Current.Protocol;
+            _newNetworkConfig.Address = _networkConfig.Current.Address;
 
             ConnectCommand = new RelayCommand(OnConnectClicked);
             SaveCommand = new RelayCommand(OnSaveClicked);
@@ -89,7 +89,7 @@ namespace CALVATOR.ViewModels
             //Setting previous setting to selected item
             foreach (Option o in _availableGateways)
             {
-                if (((GatewayInfo)o.Value).Type == _networkConfig_New.GatewayType)
+                if (((GatewayInfo)o.Value).Type == _newNetworkConfig.GatewayType)
                 {
                     _selectedGateway = o;
                     break;
@@ -110,7 +110,7 @@ namespace CALVATOR.ViewModels
             //Setting previous setting to selected item
             foreach (Option o in _availableProtocols)
             {
-                if ((Protocol)o.Value == _networkConfig_New.Protocol)
+                if ((Protocol)o.Value == _newNetworkConfig.Protocol)
                 {
                     _selectedProtocol = o;
                     break;
@@ -129,9 +129,9 @@ namespace CALVATOR.ViewModels
             _selectedAddress = _availableAddresses.FirstOrDefault();
             if (_selectedProtocol is not null)
             {
-                if (IsAddressValid((Protocol)_selectedProtocol.Value, _networkConfig_New.Address))
+                if (IsAddressValid((Protocol)_selectedProtocol.Value, _newNetworkConfig.Address))
                 {
-                    _toolAddress = _networkConfig_New.Address;
+                    _toolAddress = _newNetworkConfig.Address;
                 }
             }
 
@@ -152,7 +152,7 @@ namespace CALVATOR.ViewModels
 
             foreach (Option o in _availableDevices)
             {
-                if (Convert.ToUInt32(o.Value) == _networkConfig_New.Channel)
+                if (Convert.ToUInt32(o.Value) == _newNetworkConfig.Channel)
                 {
                     SelectedDevice = o;
                     return;
@@ -176,7 +176,7 @@ namespace CALVATOR.ViewModels
 
             foreach (Option o in _availableBaudRates)
             {
-                if ((BaudRate)o.Value == _networkConfig_New.BaudRate)
+                if ((BaudRate)o.Value == _newNetworkConfig.BaudRate)
                 {
                     SelectedBaudRate = o;
                     return;
@@ -190,16 +190,16 @@ namespace CALVATOR.ViewModels
 
         private void OnConnectClicked()
         {
-            _logger.LogInformation("Connection Settings:\n" + Helpers.ConvertInto.TabulatedString(_networkConfig_New));
-            _networkConfig.Update(_networkConfig_New, force: true);
+            _logger.LogInformation("Connection Settings:\n" + Helpers.ConvertInto.TabulatedString(_newNetworkConfig));
+            _networkConfig.Update(_newNetworkConfig, force: true);
             RequestClose?.Invoke();
         }
 
 
         private void OnSaveClicked()
         {
-            _networkConfig.Save(_networkConfig_New);
-            _logger.LogInformation("Connection Settings Saved:\n" + Helpers.ConvertInto.TabulatedString(_networkConfig_New));
+            _networkConfig.Save(_newNetworkConfig);
+            _logger.LogInformation("Connection Settings Saved:\n" + Helpers.ConvertInto.TabulatedString(_newNetworkConfig));
 
         }
 
@@ -310,7 +310,7 @@ namespace CALVATOR.ViewModels
                 if (_selectedGateway != value && value is not null)
                 {
                     _selectedGateway = value;
-                    _networkConfig_New.GatewayType = ((GatewayInfo)_selectedGateway.Value).Type;
+                    _newNetworkConfig.GatewayType = ((GatewayInfo)_selectedGateway.Value).Type;
                     OnPropertyChanged(nameof(SelectedGateway));
                     OnPropertyChanged(nameof(IsValidConfig));
                     UpdateDeviceList();
@@ -327,7 +327,7 @@ namespace CALVATOR.ViewModels
                     _selectedDevice = value;
                     if(_selectedGateway!=null && _selectedDevice != null)
                     {
-                        _networkConfig_New.Channel = Convert.ToUInt32(_selectedDevice.Value);
+                        _newNetworkConfig.Channel = Convert.ToUInt32(_selectedDevice.Value);
                     }
                     OnPropertyChanged(nameof(SelectedDevice));
                     OnPropertyChanged(nameof(IsValidConfig));
@@ -344,7 +344,7 @@ namespace CALVATOR.ViewModels
                     _selectedBaudRate = value;
                     if (_selectedBaudRate != null)
                     {
-                        _networkConfig_New.BaudRate = (BaudRate)_selectedBaudRate.Value;
+                        _newNetworkConfig.BaudRate = (BaudRate)_selectedBaudRate.Value;
                     }
                     OnPropertyChanged(nameof(SelectedBaudRate));
                     OnPropertyChanged(nameof(IsValidConfig));
@@ -362,7 +362,7 @@ namespace CALVATOR.ViewModels
                     _selectedProtocol = value;
                     if (_selectedProtocol != null)
                     {
-                        _networkConfig_New.Protocol = (Protocol)_selectedProtocol.Value;
+                        _newNetworkConfig.Protocol = (Protocol)_selectedProtocol.Value;
                         UpdateBaudList();
                         ToolAddress = (Protocol)_selectedProtocol.Value switch
                         {
@@ -391,7 +391,7 @@ namespace CALVATOR.ViewModels
                     _selectedAddress = value;
                     if (_selectedAddress != null)
                     {
-                        _networkConfig_New.Address = Convert.ToByte(_selectedAddress.Value);
+                        _newNetworkConfig.Address = Convert.ToByte(_selectedAddress.Value);
                     }
                     OnPropertyChanged(nameof(SelectedAddress));
                     OnPropertyChanged(nameof(IsValidConfig));
@@ -407,7 +407,7 @@ namespace CALVATOR.ViewModels
                 if (_toolAddress != value)
                 {
                     _toolAddress = value;
-                    _networkConfig_New.Address = _toolAddress;
+                    _newNetworkConfig.Address = _toolAddress;
                     OnPropertyChanged(nameof(ToolAddress));
                     OnPropertyChanged(nameof(IsValidConfig));
                 }

@@ -78,13 +78,13 @@ namespace CALVATOR.ViewModels
                 };
             }
 
-            _deviceRepo.OnChanged += DeciveRepo_OnChanged;
+            _deviceRepo.OnChanged += DeviceRepo_OnChanged;
 
             _progressProvider = App.Services.GetRequiredService<ProgressProvider>();
             _progressProvider.MessagesUpdated += UpdateMessageList;
         }
 
-        private void DeciveRepo_OnChanged()
+        private void DeviceRepo_OnChanged()
         {
             OnPropertyChanged(nameof(DeviceTree));
         }
@@ -286,22 +286,22 @@ namespace CALVATOR.ViewModels
                 };
 
                 // Sub add 3ch vms
-                var subClaimedAddressesItem1 = new TreeViewItem()
+                var vm3NodesItem = new TreeViewItem()
                 {
                     Header = $"VM3 Nodes ({vm3})",
                     Name = "nodeTreeGroupVM3",
                     IsExpanded = true // show it expanded by default
                 };
-                claimedAddressesRootItem.Items.Add(subClaimedAddressesItem1);
+                claimedAddressesRootItem.Items.Add(vm3NodesItem);
 
                 // Sub add 6ch vms
-                var subClaimedAddressesItem2 = new TreeViewItem()
+                var vm6NodesItem = new TreeViewItem()
                 {
                     Header = $"VM6 Nodes ({vm6})",
                     Name = "nodeTreeGroupVM6",
                     IsExpanded = true // show it expanded by default
                 };
-                claimedAddressesRootItem.Items.Add(subClaimedAddressesItem2);
+                claimedAddressesRootItem.Items.Add(vm6NodesItem);
 
                 // Add VM group with sub groups, make a claimed address item, and add to root
                 rootItems.Add(claimedAddressesRootItem);
@@ -328,12 +328,12 @@ namespace CALVATOR.ViewModels
 
                     if(item.EcuType == EcuTypes.ThreeSwitchVM)
                     {
-                        subClaimedAddressesItem1.Items.Add(child); // VM3
+                        vm3NodesItem.Items.Add(child); // VM3
                         vm3++;
                     }
                     else if(item.EcuType == EcuTypes.SixSwitchVM)
                     {
-                        subClaimedAddressesItem2.Items.Add(child); // VM6
+                        vm6NodesItem.Items.Add(child); // VM6
                         vm6++;
                     }
                     else
@@ -345,8 +345,8 @@ namespace CALVATOR.ViewModels
 
                 // Update group headers via counters
                 claimedAddressesRootItem.Header = $"VM Nodes ({vm3 + vm6})";
-                subClaimedAddressesItem1.Header = $"VM3 Nodes ({vm3})";
-                subClaimedAddressesItem2.Header = $"VM6 Nodes ({vm6})";
+                vm3NodesItem.Header = $"VM3 Nodes ({vm3})";
+                vm6NodesItem.Header = $"VM6 Nodes ({vm6})";
                 otherNodesRootItem.Header = $"Other Nodes ({other})";
 
                 return rootItems;
@@ -463,8 +463,8 @@ namespace CALVATOR.ViewModels
         {
             get
             {
-                var attribute = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(attribute);
+                var location = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(location);
                 return "v" + fvi.ProductVersion?.Split('+')[0];
             }
         }

@@ -491,11 +491,11 @@ namespace CALVATOR.ViewModels
             ScreenDisabledText = "Writing configuration to device...";
             State = NodeState.NodeLoading;
 
-            var wResult = await _deviceService.WriteConfigurationAsync(_node, _model);
-            if (wResult != ConfigurationCodes.Success)
+            var writeResult = await _deviceService.WriteConfigurationAsync(_node, _model);
+            if (writeResult != ConfigurationCodes.Success)
             {
-                _logger.LogError($"ERROR Writing to device 0x{_node.ClaimedAddress:x2} - {(wResult).ToString()}");
-                MessageBox.Show("Failed to write switch configuration: " + wResult.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                _logger.LogError($"ERROR Writing to device 0x{_node.ClaimedAddress:x2} - {(writeResult).ToString()}");
+                MessageBox.Show("Failed to write switch configuration: " + writeResult.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             else
             {

@@ -25,7 +25,7 @@ namespace CALVATOR.Network.CanOpen
                 return false;
 
 
-            var manResult = RetryHelper.TryUntilSuccess(
+            var manufacturerResult = RetryHelper.TryUntilSuccess(
                 () => CanOpenSwitchReaders.ReadManufacturerCode(gw, node.ClaimedAddress),
                 result => result.IsSuccess,
                 maxAttempts: 5,
@@ -33,13 +33,13 @@ namespace CALVATOR.Network.CanOpen
 
 
             // If manufacturer reading is not successful we skip this node because we can't prove that it is Aldaro VM.
-            if (manResult is null || !manResult.IsSuccess)
+            if (manufacturerResult is null || !manufacturerResult.IsSuccess)
             {
-                _logger.LogWarning($"Failed to read manufacturer code for device at address 0x{node.ClaimedAddress:X2} - {manResult}");
+                _logger.LogWarning($"Failed to read manufacturer code for device at address 0x{node.ClaimedAddress:X2} - {manufacturerResult}");
                 return false;
             }
 
-            int vendorId = manResult.Value;
+            int vendorId = manufacturerResult.Value;
 
 
             System.Threading.Thread.Sleep(100);

@@ -4,7 +4,7 @@ using System.Net.NetworkInformation;
 
 namespace CALVATOR.Network.CanOpen
 {
-    public static class CanOpenMessagHelpers
+    public static class CanOpenMessageHelpers
     {
         public const ushort CANOPEN_OBJECT_ID_DEVICE_TYPE = 0x1000;
         public const ushort CANOPEN_OBJECT_ID_DEVICE_NAME = 0x1008;

@@ -17,16 +17,16 @@ namespace CALVATOR.Network.CanOpen
     {
         CanOpenScanner _nodeScanner;
         readonly INetworkConfigProvider configProvider;
-        readonly IGatewayFactoryProvider gatewayFact;
+        readonly IGatewayFactoryProvider gatewayFactory;
         private readonly CanOpenDeviceTypeResolver _deviceResolver;
         private CancellationTokenSource? _cts;
         private Task? _worker;
         ICanGateway? _gateway;
 
-        public CanOpenNetwork(INetworkConfigProvider configProvider, IGatewayFactoryProvider gatewayFact, CanOpenDeviceTypeResolver resolver )
+        public CanOpenNetwork(INetworkConfigProvider configProvider, IGatewayFactoryProvider gatewayFactory, CanOpenDeviceTypeResolver resolver )
         {
             this.configProvider = configProvider;
-            this.gatewayFact = gatewayFact;
+            this.gatewayFactory = gatewayFactory;
             this._deviceResolver = resolver;
             
         }
@@ -37,7 +37,7 @@ namespace CALVATOR.Network.CanOpen
             _cts = new CancellationTokenSource();
 
             _requestQueue.Clear();
-            _gateway = gatewayFact.CreateConfiguredGateway() ?? throw new InvalidOperationException("Configured gateway could not be created.");
+            _gateway = gatewayFactory.CreateConfiguredGateway() ?? throw new InvalidOperationException("Configured gateway could not be created.");
             _nodeScanner = null;
             _nodeScanner = new CanOpenScanner(_gateway);
             _nodeScanner.OnDeviceDetected += _nodeScanner_OnDeviceDetected;
@@ -91,17 +91,17 @@ namespace CALVATOR.Network.CanOpen
                 Protocol = Protocol.CanOpen,
             };
 
-            ICanGateway? scanner = gatewayFact.CreateConfiguredGateway()  ?? throw new InvalidOperationException("Configured gateway could not be created.");
+            ICanGateway? connection = gatewayFactory.CreateConfiguredGateway()  ?? throw new InvalidOperationException("Configured gateway could not be created.");
            
-            if(scanner!=null)
+            if(connection!=null)
             {
-                scanner.Initialise();
+                connection.Initialise();
                 
-                if (_deviceResolver.TryDetermineType(scanner, configProvider.Current, node))
+                if (_deviceResolver.TryDetermineType(connection, configProvider.Current, node))
                 {
                     DeviceDiscovered?.Invoke(node);
                 }
-                scanner.Close();
+                connection.Close();
 
             }
             

@@ -27,14 +27,14 @@ namespace CALVATOR.Network.CanOpen
         /// <returns>A result containing the result code and the decoded value.</returns>
         public static ConfigDataReadRequestResult<T?> ReadSDO<T>(ICanGateway connection, byte targetAddress, ushort index, byte subIndex, Func<byte[], T> decoder)
         {
-            byte[] nodeInfo_Read = CanOpenEncoder.MakeSDOReadRequest(index, subIndex);
+            byte[] readRequest = CanOpenEncoder.MakeSDOReadRequest(index, subIndex);
             int requestID = 0;
 
-            int sdoRxCobId = (int)CanOpenMessagHelpers.GetSdoRxCobId(targetAddress);
+            int sdoRxCobId = (int)CanOpenMessageHelpers.GetSdoRxCobId(targetAddress);
             requestID = sdoRxCobId;
 
             // Send SDO read request
-            CanResultCode res = connection.SendMessage((uint)requestID, nodeInfo_Read, nodeInfo_Read.Length, false);
+            CanResultCode res = connection.SendMessage((uint)requestID, readRequest, readRequest.Length, false);
             if (res != CanResultCode.Ok)
             {
                 return new ConfigDataReadRequestResult<T?>(res, default);
@@ -42,7 +42,7 @@ namespace CALVATOR.Network.CanOpen
 
 
             
-            int rxCobId = CanOpenMessagHelpers.GetSdoTxCobId(targetAddress);
+            int rxCobId = CanOpenMessageHelpers.GetSdoTxCobId(targetAddress);
             
 
             Func<CanMessage, CanResultCode> checkMessage = msg =>
@@ -62,13 +62,13 @@ namespace CALVATOR.Network.CanOpen
             };
 
 
-            var CanReadResult = connection.ReceiveMessage(checkMessage, 200);
-            if (CanReadResult.Code != CanResultCode.Ok || CanReadResult.Msg?.Data == null)
+            var readResult = connection.ReceiveMessage(checkMessage, 200);
+            if (readResult.Code != CanResultCode.Ok || readResult.Msg?.Data == null)
             {
-                return new ConfigDataReadRequestResult<T?>(CanReadResult.Code, default);
+                return new ConfigDataReadRequestResult<T?>(readResult.Code, default);
             }
 
-            byte[] rxData = CanReadResult.Msg.Data;
+            byte[] rxData = readResult.Msg.Data;
             byte cmdSpec = rxData[0];
 
             bool isExpedited = (cmdSpec & 0x02) != 0;  // Expedited if bit 1 set
@@ -166,21 +166,21 @@ namespace CALVATOR.Network.CanOpen
                     break;
             }
             
-            var nodeInfo_Write = CanOpenEncoder.MakeSDOWriteRequest(commandSpec_MultipleByte, index, subIndex, data);
+            var writeRequest = CanOpenEncoder.MakeSDOWriteRequest(commandSpec_MultipleByte, index, subIndex, data);
             int requestID= 0;
            
 
-            int sdoRxCobId = (int)CanOpenMessagHelpers.GetSdoRxCobId(targetAddress);
+            int sdoRxCobId = (int)CanOpenMessageHelpers.GetSdoRxCobId(targetAddress);
             requestID = sdoRxCobId;
 
-            CanResultCode res = connection.SendMessage((uint)requestID, nodeInfo_Write, nodeInfo_Write.Length, false);
+            CanResultCode res = connection.SendMessage((uint)requestID, writeRequest, writeRequest.Length, false);
             if (res != CanResultCode.Ok)
             {
                 return res;
             }
 
             // Expected response COB-ID and command spec
-            int rxCobId = CanOpenMessagHelpers.GetSdoTxCobId(targetAddress);
+            int rxCobId = CanOpenMessageHelpers.GetSdoTxCobId(targetAddress);
 
             Func<CanMessage, CanResultCode> checkMessage = msg =>
             {

@@ -101,7 +101,7 @@ namespace CALVATOR.Network.CanOpen
                     CanResultCode code = canReadResult.Code;
                     if (code == CanResultCode.Ok && canReadResult.Msg != null)
                     {
-                        (_, int id) = CanOpenMessagHelpers.DecodeCOBID(canReadResult.Msg.ID);
+                        (_, int id) = CanOpenMessageHelpers.DecodeCOBID(canReadResult.Msg.ID);
 
                         if (id != 0x00)
                         {
@@ -138,7 +138,7 @@ namespace CALVATOR.Network.CanOpen
                 return CanResultCode.Filtered;
 
             // Accept CANopen heartbeat and status messages, reject everything else
-            return (CanOpenMessagHelpers.IsHeartbeatMessage(msg.ID) || CanOpenMessagHelpers.IsStatusMessage(msg.ID))
+            return (CanOpenMessageHelpers.IsHeartbeatMessage(msg.ID) || CanOpenMessageHelpers.IsStatusMessage(msg.ID))
                 ? CanResultCode.Ok
                 : CanResultCode.Filtered;
         }

@@ -256,9 +256,9 @@ public class J1939ClaimManager
     private void UpdateDeviceDatabase(byte sourceAddress, J1939Name name)
     {
         DateTime now = DateTime.UtcNow;
-        if (_activeClaims.TryGetValue(sourceAddress, out CanNameTracker? timestamp))
+        if (_activeClaims.TryGetValue(sourceAddress, out CanNameTracker? tracker))
         {
-            if (timestamp.Name.CompareTo(name) > 0)
+            if (tracker.Name.CompareTo(name) > 0)
             {
                 OnDeviceReclaim?.Invoke(sourceAddress, name);
                 _activeClaims[sourceAddress] = new CanNameTracker(name, now);
@@ -266,7 +266,7 @@ public class J1939ClaimManager
             }
             else
             {
-                timestamp.LastSeen = now;
+                tracker.LastSeen = now;
             }
         }
         else

@@ -68,9 +68,9 @@ namespace CALVATOR.Network.J1939
                         node.EcuType = ecuType;
                         success = ecuType != EcuTypes.Unknown ;
 
-                        var formater = new SWVersionConverter();
-                        var formatedSwNumber = (string)formater.Convert(node.SW_Version, typeof(string), null, System.Globalization.CultureInfo.InvariantCulture);
-                        _logger.LogInformation($"Device {formatedSwNumber} at 0x{node.ClaimedAddress:X2} is device type {node.EcuType}");
+                        var formatter = new SWVersionConverter();
+                        var formattedSwNumber = (string)formatter.Convert(node.SW_Version, typeof(string), null, System.Globalization.CultureInfo.InvariantCulture);
+                        _logger.LogInformation($"Device {formattedSwNumber} at 0x{node.ClaimedAddress:X2} is device type {node.EcuType}");
 
                     }
                 }

@@ -30,11 +30,11 @@ namespace CALVATOR.Network.J1939
         private ICanGateway _gateway;
 
 
-        public J1939Network(INetworkConfigProvider config, IGatewayFactoryProvider gateway, J1939DeviceTypeResolver judge)
+        public J1939Network(INetworkConfigProvider config, IGatewayFactoryProvider gatewayFactory, J1939DeviceTypeResolver deviceResolver)
         {
-            _gatewayFactory = gateway;
+            _gatewayFactory = gatewayFactory;
             _configProvider = config;
-            _deviceResolver = judge;
+            _deviceResolver = deviceResolver;
             _gateway = _gatewayFactory.CreateConfiguredGateway()
                        ?? throw new InvalidOperationException("Configured gateway could not be created.");
             _gateway.OnBusChange += OnBusActive;
