@@ -2,6 +2,7 @@ using System.Text;
 using CALVATOR.CommonContracts;
 using CALVATOR.Models;
 using CALVATOR.Network.CanOpen;
+using static CALVATOR.Network.CanOpen.CanOpenMessageHelpers;
 
 namespace CALVATOR.Helpers;
 
@@ -10,7 +11,7 @@ public static class CanOpenSwitchReaders
     // Read Manufacturer Device Name
     public static ConfigDataReadRequestResult<string> ReadManufacturerDeviceName(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x1008, 0x00, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_DEVICE_NAME, CANOPEN_SUBIDX_DEVICE_NAME, data =>
         {
             // Find null terminator or use full length
             int length = 0;
@@ -26,7 +27,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<int> ReadManufacturerCode(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x1018, 0x01, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_IDENTITY_OBJ, CANOPEN_SUBIDX_MANUFACTURER_CODE, data =>
         {
             return data.Length >= 4 ? (data[0] | (data[1] << 8) | (data[2] << 16) | (data[3] << 24)) : 0;
         });
@@ -34,7 +35,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<string> ReadSoftwareVersion(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x1018, 0x03, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_IDENTITY_OBJ, CANOPEN_SUBIDX_SOFTWARE_VERSION, data =>
         {
             if (data.Length < 4)
                 return null;
@@ -54,7 +55,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<int> ReadSerialNumber(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x1018, 0x04, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_IDENTITY_OBJ, CANOPEN_SUBIDX_SERIAL_NUMBER, data =>
         {
             return data.Length >= 4 ? (data[0] | (data[1] << 8) | (data[2] << 16) | (data[3] << 24)) : 0;
         });
@@ -62,7 +63,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<DeviceMode> ReadModeType(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x2000, 0x01, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_MODE_TYPE, data =>
         {
             if (data.Length < 4) return DeviceMode.BootMode;
             return data[0] switch
@@ -78,7 +79,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<byte> ReadNodeID(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x2000, 0x02, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_NODE_ID, data =>
         {
             return data.Length < 4 ? (byte)0:data[0];
         });
@@ -86,7 +87,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<byte> ReadBaudRate(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x2000, 0x03, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_BAUD_RATE, data =>
         {
             return data.Length < 4 ? (byte)0 : data[0];
         });
@@ -94,7 +95,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<List<SwitchType>> ReadPhysicalSwitchType(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x2000, 0x04, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_SWITCH_TYPE, data =>
         {
             if (data.Length < 2)
                 return null;
@@ -133,7 +134,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<List<BacklightLEDStatus>> ReadBacklightLEDStatus(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x2000, 0x05, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_LED_STATUS, data =>
         {
             if (data.Length < 2)
                 return null;
@@ -153,7 +154,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<byte> ReadFuncIndDefBright(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x2000, 0x07, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_FUNC_IND_DEF_BRIGHT, data =>
         {
             return data.Length < 4 ? (byte)0 : data[0];
         });
@@ -162,7 +163,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<byte> ReadBackDefBright(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x2000, 0x08, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_BACK_DEF_BRIGHT, data =>
         {
             return data.Length < 4 ? (byte)0 : data[0];
         });
@@ -171,8 +172,8 @@ public static class CanOpenSwitchReaders
     public static ConfigDataReadRequestResult<byte> ReadLEDBrightness(ICanGateway connection, byte targetAddress, int LED)
     {
         return CanOpenProtocol.ReadSDO(connection, targetAddress,
-            0x2000,
-            Convert.ToByte(0x09 + (LED - 1)),
+            CANOPEN_OBJECT_ID_CONFIG_PARAM,
+            Convert.ToByte(CANOPEN_SUBIDX_LED_BRIGHT + (LED - 1)),
             data =>
         {
             return data.Length < 4 ? (byte)0 : data[0];
@@ -182,7 +183,7 @@ public static class CanOpenSwitchReaders
 
     public static ConfigDataReadRequestResult<byte> ReadAutoSleep(ICanGateway connection, byte targetAddress)
     {
-        return CanOpenProtocol.ReadSDO(connection, targetAddress, 0x2000, 0x15, data =>
+        return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_AUTO_SLEEP, data =>
         {
             return data.Length < 4 ? (byte)0 : data[0];
         });

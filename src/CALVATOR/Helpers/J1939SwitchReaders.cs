@@ -2,6 +2,8 @@ using CALVATOR.CommonContracts;
 using CALVATOR.Models;
 using CALVATOR.Network.J1939;
 using CALVATOR.Services;
+using static CALVATOR.Network.J1939.J1939MessageHelper;
+using static CALVATOR.Network.J1939.J1939VmSwitchControlBytes;
 
 namespace CALVATOR.Helpers
 {
@@ -18,7 +20,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<ushort> ReadSerialNumber(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN<ushort>(connection, sourceAddress, targetAddress, 0xEF00, 0xEE,
+            return J1939Protocol.ReadAndDecodePGN<ushort>(connection, sourceAddress, targetAddress, PROPRIETARY_PGN, SERIAL_NUMBER,
             J1939SwitchMessageDecoders.DecodeUInt16FromProprietary);
         }
 
@@ -30,7 +32,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadBaudRate(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0xEA, J1939SwitchMessageDecoders.DecodeByteFromProprietary);
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, PROPRIETARY_PGN, SET_BAUD_RATE, J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
         /// <summary>
@@ -41,7 +43,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadProgrammedAddress(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0xE1,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, PROPRIETARY_PGN, PROGRAMMED_ADDRESS,
             J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
@@ -56,7 +58,7 @@ namespace CALVATOR.Helpers
         public static ConfigDataReadRequestResult<List<SwitchType>> ReadPhysicalSwitchTypes(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
             return J1939Protocol.ReadAndDecodePGN<List<SwitchType>>(
-                connection, sourceAddress, targetAddress, 0xEF00, 0xCA,
+                connection, sourceAddress, targetAddress, PROPRIETARY_PGN, PHYSICAL_SWITCH_TYPES,
                 J1939SwitchMessageDecoders.DecodeSwitchTypeFromProprietary);
         }
 
@@ -86,7 +88,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadSwitchOrientation(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0xC2,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, PROPRIETARY_PGN, VM_ORIENTATION_OPTION,
             J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
@@ -98,7 +100,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadSwitchAutoSleep(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0xEB,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, PROPRIETARY_PGN, VM_AUTO_SLEEP_OPTION_BYTE,
             J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
@@ -110,7 +112,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<List<BacklightLEDStatus>> ReadSwitchBacklightLEDStatus(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN<List<BacklightLEDStatus>>(connection, sourceAddress, targetAddress, 0xEF00, 0xCD,
+            return J1939Protocol.ReadAndDecodePGN<List<BacklightLEDStatus>>(connection, sourceAddress, targetAddress, PROPRIETARY_PGN, BACKLIGHT_STATUS,
             J1939SwitchMessageDecoders.DecodeBacklightStatus);
         }
 
@@ -122,7 +124,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadDefaultLEDBrightness(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0x85,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, PROPRIETARY_PGN, DEFAULT_INTENSITY_ALL_CHANNELS,
             J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
@@ -134,7 +136,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadDefaultFunctionLEDBrightness(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0x84,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, PROPRIETARY_PGN, DEFAULT_FUNC_INTENSITY_ALL_CHANNELS,
             J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
 
@@ -150,8 +152,8 @@ namespace CALVATOR.Helpers
                 connection,
                 sourceAddress,
                 targetAddress,
-                0xEF00,
-                0xCC,
+                PROPRIETARY_PGN,
+                SET_PGN,
                 J1939SwitchMessageDecoders.DecodeSetPGN);
         }
 
@@ -163,7 +165,7 @@ namespace CALVATOR.Helpers
         /// </remarks>
         public static ConfigDataReadRequestResult<byte> ReadCurrentConfigMode(ICanGateway connection, byte sourceAddress, byte targetAddress)
         {
-            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, 0xEF00, 0x05,
+            return J1939Protocol.ReadAndDecodePGN<byte>(connection, sourceAddress, targetAddress, PROPRIETARY_PGN, 0x05,
                  J1939SwitchMessageDecoders.DecodeByteFromProprietary);
         }
     }

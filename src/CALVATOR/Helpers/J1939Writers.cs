@@ -28,7 +28,7 @@ namespace CALVATOR.Helpers
             // Byte Layout: [Mode] [0xFF x 7]
             byte[] payload = [(byte)mode, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF];
 
-            return J1939Protocol.WritePGNReadAck(gateway, sourceAddress, destinationAddress, 0xEF00, payload);
+            return J1939Protocol.WritePGNReadAck(gateway, sourceAddress, destinationAddress, J1939MessageHelper.PROPRIETARY_PGN, payload);
         }
     }
 }

@@ -11,6 +11,7 @@ using CALVATOR.Network.CanOpen;
 using CALVATOR.Plugin;
 using CALVATOR.Services;
 using Microsoft.Extensions.Logging;
+using static CALVATOR.Network.CanOpen.CanOpenMessageHelpers;
 
 namespace CALVATOR.Helpers
 {
@@ -134,7 +135,7 @@ namespace CALVATOR.Helpers
             }
 
             CanResultCode modeResult = RetryHelper.TryUntilSuccess(() =>
-                CanOpenProtocol.WriteSDO(connection, node.ClaimedAddress, 0x2000, 0x01, new byte[] { Convert.ToByte(targetMode) }),
+                CanOpenProtocol.WriteSDO(connection, node.ClaimedAddress, CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_MODE_TYPE, new byte[] { Convert.ToByte(targetMode) }),
                 r => r == CanResultCode.Ok, maxAttempts: 5, delay: TimeSpan.FromMilliseconds(100)
             );
 
@@ -157,14 +158,14 @@ namespace CALVATOR.Helpers
         private static void BuildWriteList(SwitchPackConfigModel deviceModel, List<CanOpenWriteRequest> builders)
         {
             builders
-                                  .AppendIf(deviceModel.IsPropertyChanged("VmProgrammedAddress"), new CanOpenWriteRequest[] { CreateBuilder(0x2000, 0x02, deviceModel.VmProgrammedAddress, tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) })
-                                  .AppendIf(deviceModel.IsPropertyChanged("VmMode"), new CanOpenWriteRequest[] { CreateBuilder(0x2000, 0x01, (byte)deviceModel.VmMode, tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) })
-                                  .AppendIf(deviceModel.IsPropertyChanged("VmBaudRate"), new CanOpenWriteRequest[] { CreateBuilder(0x2000, 0x03, deviceModel.VmBaudRate, tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) })
-                                  .AppendIf(deviceModel.IsPropertyChanged("VmDefaultIntensityFunctionInd"), new CanOpenWriteRequest[] { CreateBuilder(0x2000, 0x07, Convert.ToByte(deviceModel.VmDefaultIntensityFunctionInd), tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) })
-                                  .AppendIf(deviceModel.IsPropertyChanged("VmDefaultIntensityBacklight"), new CanOpenWriteRequest[] { CreateBuilder(0x2000, 0x08, Convert.ToByte(deviceModel.VmDefaultIntensityBacklight), tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) })
-                                  .AppendIf(deviceModel.Switches.AnyNamedChanged("Type"), new CanOpenWriteRequest[] { CreateBuilder(0x2000, 0x04, deviceModel.Switches, tuple => CanOpenSwitchEncoders.EncodeSwitchTypes(tuple)) })
-                                  .AppendIf(deviceModel.Switches.AnyNamedChanged("BackLightLEDChannel1") || deviceModel.Switches.AnyNamedChanged("BackLightLEDChannel2"), new CanOpenWriteRequest[] { CreateBuilder(0x2000, 0x05, deviceModel.Switches, tuple => CanOpenSwitchEncoders.EncodeBacklightLEDStatus(tuple)) })
-                                  .AppendIf(deviceModel.IsPropertyChanged("VmAutoSleepEnabled"), new CanOpenWriteRequest[] { CreateBuilder(0x2000, 0x15, deviceModel.VmAutoSleepEnabled, tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) });
+                                  .AppendIf(deviceModel.IsPropertyChanged("VmProgrammedAddress"), new CanOpenWriteRequest[] { CreateBuilder(CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_NODE_ID, deviceModel.VmProgrammedAddress, tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) })
+                                  .AppendIf(deviceModel.IsPropertyChanged("VmMode"), new CanOpenWriteRequest[] { CreateBuilder(CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_MODE_TYPE, (byte)deviceModel.VmMode, tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) })
+                                  .AppendIf(deviceModel.IsPropertyChanged("VmBaudRate"), new CanOpenWriteRequest[] { CreateBuilder(CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_BAUD_RATE, deviceModel.VmBaudRate, tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) })
+                                  .AppendIf(deviceModel.IsPropertyChanged("VmDefaultIntensityFunctionInd"), new CanOpenWriteRequest[] { CreateBuilder(CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_FUNC_IND_DEF_BRIGHT, Convert.ToByte(deviceModel.VmDefaultIntensityFunctionInd), tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) })
+                                  .AppendIf(deviceModel.IsPropertyChanged("VmDefaultIntensityBacklight"), new CanOpenWriteRequest[] { CreateBuilder(CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_BACK_DEF_BRIGHT, Convert.ToByte(deviceModel.VmDefaultIntensityBacklight), tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) })
+                                  .AppendIf(deviceModel.Switches.AnyNamedChanged("Type"), new CanOpenWriteRequest[] { CreateBuilder(CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_SWITCH_TYPE, deviceModel.Switches, tuple => CanOpenSwitchEncoders.EncodeSwitchTypes(tuple)) })
+                                  .AppendIf(deviceModel.Switches.AnyNamedChanged("BackLightLEDChannel1") || deviceModel.Switches.AnyNamedChanged("BackLightLEDChannel2"), new CanOpenWriteRequest[] { CreateBuilder(CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_LED_STATUS, deviceModel.Switches, tuple => CanOpenSwitchEncoders.EncodeBacklightLEDStatus(tuple)) })
+                                  .AppendIf(deviceModel.IsPropertyChanged("VmAutoSleepEnabled"), new CanOpenWriteRequest[] { CreateBuilder(CANOPEN_OBJECT_ID_CONFIG_PARAM, CANOPEN_SUBIDX_AUTO_SLEEP, deviceModel.VmAutoSleepEnabled, tuple => CanOpenSwitchEncoders.EncodeByte(tuple)) });
         }
 
         public async Task<ConfigDataReadRequestResult<SwitchPackConfigModel>> ReadConfigurationAsync(CANNodeModel node) =>

@@ -10,6 +10,7 @@ using CALVATOR.Extensions;
 using CALVATOR.Models;
 using CALVATOR.Network.J1939;
 using CALVATOR.Plugin;
+using static CALVATOR.Network.J1939.J1939VmSwitchControlBytes;
 
 namespace CALVATOR.Helpers
 {
@@ -64,7 +65,7 @@ namespace CALVATOR.Helpers
         {
             return new J1939WriteRequest()
             {
-                Pgn = 0xEF00,
+                Pgn = J1939MessageHelper.PROPRIETARY_PGN,
                 EncoderFunction = J1939Protocol.Bind((controlByte, value), encoder),
                 ControlByte = controlByte
             };
@@ -105,7 +106,7 @@ namespace CALVATOR.Helpers
                     }
                 }
 
-                bool allWritesSucceeded = !requests.Any(a => a.ResultCode != 0);
+                bool allWritesSucceeded = !requests.Any(a => a.ResultCode != CanResultCode.Ok);
 
                 if (allWritesSucceeded)
                 {
@@ -162,26 +163,26 @@ namespace CALVATOR.Helpers
         private static void BuildWriteList(SwitchPackConfigModel deviceModel, List<J1939WriteRequest> builders)
         {
             builders.AppendIf(deviceModel.IsPropertyChanged(nameof(deviceModel.VmAutoSleepEnabled)),
-                    CreateBuilder(0xEB, deviceModel.VmAutoSleepEnabled , tuple => J1939SwitchEncoders.EncodeSingleByteMessage(tuple)))
+                    CreateBuilder(VM_AUTO_SLEEP_OPTION_BYTE, deviceModel.VmAutoSleepEnabled , tuple => J1939SwitchEncoders.EncodeSingleByteMessage(tuple)))
                 .AppendIf(deviceModel.IsPropertyChanged(nameof(deviceModel.VmDefaultIntensityBacklight)),
-                    CreateBuilder(0x85, (byte)deviceModel.VmDefaultIntensityBacklight, tuple => J1939SwitchEncoders.EncodeSingleByteMessage(tuple)))
+                    CreateBuilder(DEFAULT_INTENSITY_ALL_CHANNELS, (byte)deviceModel.VmDefaultIntensityBacklight, tuple => J1939SwitchEncoders.EncodeSingleByteMessage(tuple)))
                 .AppendIf(deviceModel.IsPropertyChanged(nameof(deviceModel.VmDefaultIntensityFunctionInd)),
-                    CreateBuilder(0x84, (byte)deviceModel.VmDefaultIntensityFunctionInd, tuple => J1939SwitchEncoders.EncodeSingleByteMessage(tuple)))
+                    CreateBuilder(DEFAULT_FUNC_INTENSITY_ALL_CHANNELS, (byte)deviceModel.VmDefaultIntensityFunctionInd, tuple => J1939SwitchEncoders.EncodeSingleByteMessage(tuple)))
                 .AppendIf(deviceModel.Switches.AnyNamedChanged(nameof(SwitchConfigModel.Type)),
-                    CreateBuilder(0xCA, deviceModel.Switches, tuple => J1939SwitchEncoders.SwitchTypes(tuple)))
+                    CreateBuilder(PHYSICAL_SWITCH_TYPES, deviceModel.Switches, tuple => J1939SwitchEncoders.SwitchTypes(tuple)))
                 .AppendIf(deviceModel.Switches.AnyNamedChanged(nameof(SwitchConfigModel.BackLightLEDChannel1)) 
                 || deviceModel.Switches.AnyNamedChanged(nameof(SwitchConfigModel.BackLightLEDChannel2)),
-                    CreateBuilder(0xCD, deviceModel.Switches, tuple => J1939SwitchEncoders.EncodeSwitchBacklightStatus(tuple)))
+                    CreateBuilder(BACKLIGHT_STATUS, deviceModel.Switches, tuple => J1939SwitchEncoders.EncodeSwitchBacklightStatus(tuple)))
                 .AppendIf(deviceModel.IsPropertyChanged(nameof(deviceModel.VmBaudRate)),
-                    CreateBuilder(0xEA, (byte)deviceModel.VmBaudRate, tuple => J1939SwitchEncoders.EncodeSingleByteMessage(tuple)))
+                    CreateBuilder(SET_BAUD_RATE, (byte)deviceModel.VmBaudRate, tuple => J1939SwitchEncoders.EncodeSingleByteMessage(tuple)))
                 .AppendIf(deviceModel.IsPropertyChanged(nameof(deviceModel.VmProgrammedAddress)),
-                    CreateBuilder(0xE1, (byte)deviceModel.VmProgrammedAddress, tuple => J1939SwitchEncoders.EncodeSingleByteMessage(tuple)))
+                    CreateBuilder(PROGRAMMED_ADDRESS, (byte)deviceModel.VmProgrammedAddress, tuple => J1939SwitchEncoders.EncodeSingleByteMessage(tuple)))
                 .AppendIf(deviceModel.IsPropertyChanged(nameof (deviceModel.VmOrientation)),
-                    CreateBuilder(0xC2, (byte)deviceModel.VmOrientation, tuple => J1939SwitchEncoders.EncodeOrientationMessage(tuple)))
+                    CreateBuilder(VM_ORIENTATION_OPTION, (byte)deviceModel.VmOrientation, tuple => J1939SwitchEncoders.EncodeOrientationMessage(tuple)))
                 .AppendIf(deviceModel.IsPropertyChanged(nameof(deviceModel.VmPeriodicMsgPGN)),
-                    CreateBuilder(0xCC, ((byte)0x00, deviceModel.VmPeriodicMsgPGN), tuple => J1939SwitchEncoders.EncodeSetNewPGN(tuple)))
+                    CreateBuilder(SET_PGN, ((byte)SetPGNSubControl.SwitchStatusPGN, deviceModel.VmPeriodicMsgPGN), tuple => J1939SwitchEncoders.EncodeSetNewPGN(tuple)))
                 .AppendIf(deviceModel.IsPropertyChanged(nameof(deviceModel.VmStatusQueryMsgPGN)),
-                    CreateBuilder(0xCC, ((byte)0x01, deviceModel.VmStatusQueryMsgPGN), tuple => J1939SwitchEncoders.EncodeSetNewPGN(tuple)));
+                    CreateBuilder(SET_PGN, ((byte)SetPGNSubControl.QueryResponsePGN, deviceModel.VmStatusQueryMsgPGN), tuple => J1939SwitchEncoders.EncodeSetNewPGN(tuple)));
         }
 
         // Async, just consume the blocking sync methods

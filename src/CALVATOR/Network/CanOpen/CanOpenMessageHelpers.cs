@@ -68,9 +68,9 @@ namespace CALVATOR.Network.CanOpen
                 return false;
 
             // Heartbeat COB-IDs range from 0x701 to 0x77F
-            if (cobId > 0x700 && cobId <= 0x77F)
+            if (cobId > SDO_HEART_BT && cobId <= 0x77F)
             {
-                nodeId = checked((byte)(cobId - 0x700));
+                nodeId = checked((byte)(cobId - SDO_HEART_BT));
                 state = data[0];
                 return true;
             }

@@ -34,7 +34,7 @@ namespace CALVATOR.Network.CanOpen
         {
             _gateway= gateway;
             _foundDevices =new ConcurrentDictionary<byte, DateTime>();
-            _timeout =  TimeSpan.FromSeconds(2);
+            _timeout =  TimeSpan.FromSeconds(CAN_DEVICE_LOST_CHECK);
         }
 
         public event Action<byte,int> OnDeviceDetected;

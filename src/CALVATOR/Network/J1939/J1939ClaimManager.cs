@@ -279,7 +279,7 @@ public class J1939ClaimManager
     private void SendAddressRequest()
     {
         byte[] msg = J1939MessageHelper.MakeGetPGNMessage(J1939MessageHelper.GET_ADDRESS_CLAIM_PGN);
-        uint id = J1939MessageHelper.MakeCanID(priority: 6, pgn: J1939MessageHelper.GET_PGN_ID, destinationAddress: 255, sourceAddress: ClaimedAddress);
+        uint id = J1939MessageHelper.MakeCanID(priority: 6, pgn: J1939MessageHelper.GET_PGN_ID, destinationAddress: J1939MessageHelper.CAN_BROADCAST_ADDRESS, sourceAddress: ClaimedAddress);
         _gateway.SendMessage(id, data: msg, dlc: msg.Length, extended: true);
     }
 

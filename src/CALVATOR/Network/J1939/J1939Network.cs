@@ -86,7 +86,7 @@ namespace CALVATOR.Network.J1939
                        connection: connection,
                        sourceAddress: _configProvider.Current.Address,
                        destinationAddress: address,
-                       requestedPGN: 0xFEDA,
+                       requestedPGN: SOFTWARE_IDENTIFICATION_NUMBER_PGN,
                        timeoutMs: 500);
 
 
@@ -163,7 +163,7 @@ namespace CALVATOR.Network.J1939
             connection.Initialise();
 
             var canID = MakeCanID(6, GET_PGN_ID, CAN_BROADCAST_ADDRESS, 249);
-            var data = J1939MessageHelper.MakeGetPGNMessage(PROPRIETARY_PGN, 0xEE);
+            var data = J1939MessageHelper.MakeGetPGNMessage(PROPRIETARY_PGN, J1939VmSwitchControlBytes.SERIAL_NUMBER);
             connection.SendMessage(canID, data, data.Length, extended: true);
 
             // To find the addresses of the connected devices we can simply read out all RX 
@@ -184,7 +184,7 @@ namespace CALVATOR.Network.J1939
                        connection: connection,
                        sourceAddress: _configProvider.Current.Address,
                        destinationAddress: (byte)129,
-                       requestedPGN: 0xFEDA,
+                       requestedPGN: SOFTWARE_IDENTIFICATION_NUMBER_PGN,
                        timeoutMs: 400);
 
 
@@ -201,8 +201,8 @@ namespace CALVATOR.Network.J1939
                      connection: connection,
                      sourceAddress: _configProvider.Current.Address,
                      targetAddress: targetAddress,
-                     requestedPGN: 61184,
-                     controlByte: 0xEA,
+                     requestedPGN: PROPRIETARY_PGN,
+                     controlByte: J1939VmSwitchControlBytes.SET_BAUD_RATE,
                      timeoutMs: 400);
 
             if (err == CanResultCode.Ok && resp != null)
@@ -219,8 +219,8 @@ namespace CALVATOR.Network.J1939
                 connection: connection,
                 sourceAddress: _configProvider.Current.Address,
                 targetAddress: targetAddress,
-                requestedPGN: 0xEF00,
-                controlByte: 0xEE,
+                requestedPGN: PROPRIETARY_PGN,
+                controlByte: J1939VmSwitchControlBytes.SERIAL_NUMBER,
                 timeoutMs: 400);
 
             // ——— Read Serial Number (manu. code 238)———
@@ -238,8 +238,8 @@ namespace CALVATOR.Network.J1939
                        connection: connection,
                        sourceAddress: _configProvider.Current.Address,
                        targetAddress: targetAddress,
-                       requestedPGN: 0xEF00,
-                       controlByte: 0xE1,
+                       requestedPGN: PROPRIETARY_PGN,
+                       controlByte: J1939VmSwitchControlBytes.PROGRAMMED_ADDRESS,
                        timeoutMs: 400);
 
             if (err == CanResultCode.Ok && resp != null)

@@ -31,7 +31,7 @@ namespace CALVATOR.Network.J1939
             reqData[3] = (byte)(controlByte ?? 0);
 
             int retries = 5;
-            uint requestCanId = J1939MessageHelper.MakeCanID(6, 0xEA00, targetAddress, sourceAddress);
+            uint requestCanId = J1939MessageHelper.MakeCanID(6, J1939MessageHelper.GET_PGN_ID, targetAddress, sourceAddress);
 
             while (retries-- > 0)
             {
@@ -86,7 +86,7 @@ namespace CALVATOR.Network.J1939
                 if (result == CanResultCode.Ok &&
                     J1939MessageHelper.ExtractPGNFromCANId(frameId) == 0xEC00 &&
                     frameData != null && frameData.Length >= 8 &&
-                    frameData[0] == 32)
+                    frameData[0] == J1939MessageHelper.J1939_CONTROL_BYTE_BAM_TP)
                 {
                     uint? tpPgn = J1939MessageHelper.GetPgnFromData(frameData, 5);
 
@@ -113,7 +113,7 @@ namespace CALVATOR.Network.J1939
             reqData[1] = (byte)((requestedPGN >> 8) & 0xFF);
             reqData[2] = (byte)((requestedPGN >> 16) & 0xFF);
 
-            uint requestId = J1939MessageHelper.MakeCanID(6, 0xEA00, destinationAddress, sourceAddress);
+            uint requestId = J1939MessageHelper.MakeCanID(6, J1939MessageHelper.GET_PGN_ID, destinationAddress, sourceAddress);
             var sendResult = connection.SendMessage(requestId, reqData, 3, true);
 
             if (sendResult != CanResultCode.Ok)
@@ -192,7 +192,7 @@ namespace CALVATOR.Network.J1939
                     byte msgSource = J1939MessageHelper.GetSourceAddressFromID((uint)msg.ID);
 
                     // PGN must be 0xE800
-                    if (msgPgn != 0xE800)
+                    if (msgPgn != J1939MessageHelper.ACK_MESSAGE_PGN)
                         return CanResultCode.Filtered;
 
                     // Bytes 6–7 (msg.Data[5], msg.Data[6]) must match pgn (LSB, MSB)
