@@ -2,7 +2,6 @@ using CALVATOR.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
-using System.IO.Packaging;
 using System.Reflection;
 using System.Threading;
 using System.Windows;

@@ -179,7 +179,7 @@ namespace CALVATOR.PeakPlugin
                 if (_messageQueue.TryTake(out var pcanMsg, remaining))
                 {
                     byte[] data = new byte[pcanMsg.Message.DLC];
-                    Array.Copy((byte[])pcanMsg.Message.Data, data, (int)pcanMsg.Message.DLC);
+                    Array.Copy((byte[])pcanMsg.Message.Data, data, pcanMsg.Message.DLC);
                     var msg = new BasicCanMessage
                     {
                         Data = data,
@@ -254,8 +254,8 @@ namespace CALVATOR.PeakPlugin
 
         public CanGatewayFactory GetFactory()
         {
-            return new CanGatewayFactory((channel, baudrate) 
-                => new PeakGateway(channel, baudrate, _channelWorkerManager));
+            return (channel, baudrate)
+                => new PeakGateway(channel, baudrate, _channelWorkerManager);
         }
     }    
 }

@@ -1,6 +1,3 @@
-using System.Text;
-using System.Windows;
-
 namespace CALVATOR.Helpers;
 
 using System;

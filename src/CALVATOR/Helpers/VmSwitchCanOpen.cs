@@ -77,10 +77,10 @@ namespace CALVATOR.Helpers
 
             connection.Initialise();
 
-            EnterMode(Models.DeviceMode.ConfigMode, node, deviceModel, connection);
+            EnterMode(DeviceMode.ConfigMode, node, deviceModel, connection);
 
             // Write attempt if we successfully entered config mode
-            if (deviceModel.VmMode == Models.DeviceMode.ConfigMode)
+            if (deviceModel.VmMode == DeviceMode.ConfigMode)
             {
                 var builders = new List<CanOpenWriteRequest>();
                 BuildWriteList(deviceModel, builders);
@@ -90,8 +90,7 @@ namespace CALVATOR.Helpers
                     if (builder.EncoderFunction != null)
                     {
                         Task.Delay(200).Wait(); // Delay between writes
-                        var result = CanOpenProtocol.WriteSDO(connection, node.ClaimedAddress, builder.Index, builder.SubIndex, builder.EncoderFunction());
-                        builder.ResultCode = result;
+                        builder.ResultCode = CanOpenProtocol.WriteSDO(connection, node.ClaimedAddress, builder.Index, builder.SubIndex, builder.EncoderFunction());
 
                         if (builder.ResultCode != CanResultCode.Ok)
                         {
@@ -124,7 +123,7 @@ namespace CALVATOR.Helpers
             return returnValue;
         }
 
-        private void EnterMode(Models.DeviceMode targetMode, CANNodeModel node,  SwitchPackConfigModel deviceModel, ICanGateway connection, bool forced = false)
+        private void EnterMode(DeviceMode targetMode, CANNodeModel node,  SwitchPackConfigModel deviceModel, ICanGateway connection, bool forced = false)
         {
             _logger.LogInformation($"Changing mode from {deviceModel.VmMode} to {targetMode}");
 

@@ -97,8 +97,7 @@ namespace CALVATOR.Helpers
                     if (request.EncoderFunction is not null)
                     {
                         Task.Delay(200).Wait();
-                        var result2 = J1939Protocol.WritePGNReadAck<(byte, int)>(canGateway, _networkConfigProvider.Current.Address, node.ClaimedAddress, request.Pgn, request.EncoderFunction);
-                        request.ResultCode = result2;
+                        request.ResultCode = J1939Protocol.WritePGNReadAck<(byte, int)>(canGateway, _networkConfigProvider.Current.Address, node.ClaimedAddress, request.Pgn, request.EncoderFunction);
                         if (request.ResultCode != CanResultCode.Ok)
                         {
                             Problems.Add(request.ErrorReport());

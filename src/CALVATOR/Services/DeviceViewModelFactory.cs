@@ -3,7 +3,6 @@ using CALVATOR.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
-using System.Windows.Controls;
 
 namespace CALVATOR.Services
 {

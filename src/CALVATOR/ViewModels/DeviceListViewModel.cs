@@ -41,9 +41,9 @@ namespace CALVATOR.ViewModels
             _progressProvider = App.Services.GetService<ProgressProvider>();
             _networkConfig = networkConfig;
 
-            if((_networkConfig as NetworkConfigProvider) is not null)
+            if (_networkConfig is NetworkConfigProvider provider)
             {
-                (_networkConfig as NetworkConfigProvider).OnChanged += OnNetworkConfigChanged;
+                provider.OnChanged += OnNetworkConfigChanged;
             }
 
         }

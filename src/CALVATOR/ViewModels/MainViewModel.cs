@@ -98,7 +98,6 @@ namespace CALVATOR.ViewModels
             {
                 _networkObject?.Disconnect();
             }
-            _networkObject = null;
             _networkObject = _networkFactory.ObtainNetworkHandler(_netConfig);
 
             // Reconnect if was connected
@@ -125,7 +124,7 @@ namespace CALVATOR.ViewModels
             App.Current.Dispatcher.Invoke(() =>
             {
                 // Display messages only if they are LogLevel = Information or higher
-                if ((int)logEvent.Level >= (int)LogEventLevel.Information)
+                if (logEvent.Level >= LogEventLevel.Information)
                 {
                     // Display small one-line message in the status bar
                     string time = DateTime.Now.ToString("HH:mm:ss");
@@ -202,7 +201,7 @@ namespace CALVATOR.ViewModels
                 if (!IsConnected())
                     return "Baud: -";
 
-                string baudRateText = _netConfig!.Current!.BaudRate switch
+                string baudRateText = _netConfig.Current.BaudRate switch
                 {
                     BaudRate.Baud1M   => "1Mbps",
                     BaudRate.Baud500K => "500kbps",

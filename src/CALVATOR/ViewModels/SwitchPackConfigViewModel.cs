@@ -25,14 +25,14 @@ namespace CALVATOR.ViewModels
         private NodeState _state;
         private string _screenDisabledText;
         private readonly DeviceRepository _deviceRepo;
-        private readonly Microsoft.Extensions.Logging.ILogger<SwitchPackConfigViewModel> _logger;
+        private readonly ILogger<SwitchPackConfigViewModel> _logger;
 
         public SwitchPackConfigViewModel(
             IDeviceService<SwitchPackConfigModel> switchService,
             CANNodeModel node,
             INavigationService navigator,
             DeviceRepository devices,
-            Microsoft.Extensions.Logging.ILogger<SwitchPackConfigViewModel> logger)
+            ILogger<SwitchPackConfigViewModel> logger)
         {
             _deviceService = switchService;
             _node = node;

@@ -1,6 +1,5 @@
 using CALVATOR.Devices;
 using CALVATOR.Models;
-using Serilog.Filters;
 using System.Windows.Controls;
 using System.Windows;
 

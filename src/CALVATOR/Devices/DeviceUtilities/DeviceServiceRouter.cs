@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Security.AccessControl;
 
 namespace CALVATOR.Devices.DeviceUtilities
 {

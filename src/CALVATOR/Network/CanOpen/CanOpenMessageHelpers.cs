@@ -1,6 +1,5 @@
 using CALVATOR.CommonContracts;
 using System.Linq;
-using System.Net.NetworkInformation;
 
 namespace CALVATOR.Network.CanOpen
 {

@@ -5,8 +5,6 @@ using CALVATOR.Plugin;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
-using System.Reflection.Metadata.Ecma335;
-using System.Reflection.PortableExecutable;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -38,7 +36,6 @@ namespace CALVATOR.Network.CanOpen
 
             _requestQueue.Clear();
             _gateway = gatewayFactory.CreateConfiguredGateway() ?? throw new InvalidOperationException("Configured gateway could not be created.");
-            _nodeScanner = null;
             _nodeScanner = new CanOpenScanner(_gateway);
             _nodeScanner.OnDeviceDetected += _nodeScanner_OnDeviceDetected;
             _nodeScanner.OnDeviceRemoved += _nodeScanner_OnDeviceRemoved;

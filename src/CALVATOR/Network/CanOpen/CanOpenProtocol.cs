@@ -28,10 +28,7 @@ namespace CALVATOR.Network.CanOpen
         public static ConfigDataReadRequestResult<T?> ReadSDO<T>(ICanGateway connection, byte targetAddress, ushort index, byte subIndex, Func<byte[], T> decoder)
         {
             byte[] readRequest = CanOpenEncoder.MakeSDOReadRequest(index, subIndex);
-            int requestID = 0;
-
-            int sdoRxCobId = (int)CanOpenMessageHelpers.GetSdoRxCobId(targetAddress);
-            requestID = sdoRxCobId;
+            int requestID = CanOpenMessageHelpers.GetSdoRxCobId(targetAddress);
 
             // Send SDO read request
             CanResultCode res = connection.SendMessage((uint)requestID, readRequest, readRequest.Length, false);
@@ -77,8 +74,7 @@ namespace CALVATOR.Network.CanOpen
             if (isExpedited)
             {
                 // Data is in bytes 4–7 of the SDO response
-                var val_Expedited = decoder(rxData[4..]);
-                return new ConfigDataReadRequestResult<T?>(CanResultCode.Ok, val_Expedited);
+                return new ConfigDataReadRequestResult<T?>(CanResultCode.Ok, decoder(rxData[4..]));
             }
 
             // Segmented transfer
@@ -133,8 +129,7 @@ namespace CALVATOR.Network.CanOpen
             if (receivedData.Count > expectedLength)
                 receivedData = receivedData.Take(expectedLength).ToList();
 
-            var val_Segment= decoder(receivedData.ToArray());
-            return new ConfigDataReadRequestResult<T?>(CanResultCode.Ok, val_Segment);
+            return new ConfigDataReadRequestResult<T?>(CanResultCode.Ok, decoder(receivedData.ToArray()));
         }
 
 
@@ -167,11 +162,7 @@ namespace CALVATOR.Network.CanOpen
             }
             
             var writeRequest = CanOpenEncoder.MakeSDOWriteRequest(commandSpec_MultipleByte, index, subIndex, data);
-            int requestID= 0;
-           
-
-            int sdoRxCobId = (int)CanOpenMessageHelpers.GetSdoRxCobId(targetAddress);
-            requestID = sdoRxCobId;
+            int requestID = CanOpenMessageHelpers.GetSdoRxCobId(targetAddress);
 
             CanResultCode res = connection.SendMessage((uint)requestID, writeRequest, writeRequest.Length, false);
             if (res != CanResultCode.Ok)

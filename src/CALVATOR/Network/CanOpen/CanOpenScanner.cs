@@ -93,13 +93,10 @@ namespace CALVATOR.Network.CanOpen
             {
                 while (!token.IsCancellationRequested)
                 {
-                    Func<CanMessage, CanResultCode> messages =NodeMessageFilter;
-
-                    var canReadResult = _gateway.ReceiveMessage(messages, 100);
+                    var canReadResult = _gateway.ReceiveMessage(NodeMessageFilter, 100);
                     
 
-                    CanResultCode code = canReadResult.Code;
-                    if (code == CanResultCode.Ok && canReadResult.Msg != null)
+                    if (canReadResult.Code == CanResultCode.Ok && canReadResult.Msg != null)
                     {
                         (_, int id) = CanOpenMessageHelpers.DecodeCOBID(canReadResult.Msg.ID);
 

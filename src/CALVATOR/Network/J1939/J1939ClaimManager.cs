@@ -82,7 +82,7 @@ public class J1939ClaimManager
     private void CheckForTimeouts()
     {
         var now = DateTime.UtcNow;
-        foreach (var tracked in _activeClaims.Where(tracked => (now - tracked.Value.LastSeen) > _timeout).Select(tracked => tracked).ToList())
+        foreach (var tracked in _activeClaims.Where(tracked => (now - tracked.Value.LastSeen) > _timeout).ToList())
         {
             OnDeviceRemoved?.Invoke(tracked.Key, tracked.Value.Name);
             _activeClaims.TryRemove(tracked);

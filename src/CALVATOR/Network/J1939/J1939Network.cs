@@ -92,7 +92,7 @@ namespace CALVATOR.Network.J1939
 
                 if (err == CanResultCode.Ok && data != null)
                 {
-                    var swNumber = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
+                    var swNumber = Encoding.UTF8.GetString(data, 0, data.Length);
                     model.SW_Version = swNumber;
                     _deviceResolver.TryDetermineType(connection, _configProvider.Current, model);
 
@@ -177,13 +177,13 @@ namespace CALVATOR.Network.J1939
             }
 
 
-            var (success, baudrate) = ReadBaudRate(connection, (129));
+            var (success, baudrate) = ReadBaudRate(connection, 129);
 
 
             var x = J1939Protocol.RequestPGNAndReadBAMTPResponse(
                        connection: connection,
                        sourceAddress: _configProvider.Current.Address,
-                       destinationAddress: (byte)129,
+                       destinationAddress: 129,
                        requestedPGN: SOFTWARE_IDENTIFICATION_NUMBER_PGN,
                        timeoutMs: 400);
 
