@@ -24,6 +24,7 @@ namespace CALVATOR;
 public partial class App : Application
 {
     private Mutex? mutex;
+    private string? networkConfigFileError;
     public static IServiceProvider Services { get; set; } = null!;
 
     protected override void OnStartup(StartupEventArgs e)
@@ -49,6 +50,8 @@ public partial class App : Application
 
         // Configure logger
         ConfigureLogger();
+        if (networkConfigFileError != null)
+            Serilog.Log.Error(networkConfigFileError + " Using " + filePath);
 
         // Register Template ViewModels for corresponding Views
         TemplateHelper.RegisterView<SwitchPackConfigViewModel, VMModuleSingle>();
@@ -193,19 +196,19 @@ public partial class App : Application
         }
         catch (PlatformNotSupportedException ex)
         {
-            Serilog.Log.Error("Error Setting Up Network Config File. PlatformNotSupportedException. " + ex.Message);
+            networkConfigFileError = "Error Setting Up Network Config File. PlatformNotSupportedException. " + ex.Message;
         }
         catch (UnauthorizedAccessException ex)
         {
-            Serilog.Log.Error("Error Setting Up Network Config File. UnauthorizedAccessException. " + ex.Message);
+            networkConfigFileError = "Error Setting Up Network Config File. UnauthorizedAccessException. " + ex.Message;
         }
         catch (IOException ex)
         {
-            Serilog.Log.Error("Error Setting Up Network Config File. IOException. " + ex.Message);
+            networkConfigFileError = "Error Setting Up Network Config File. IOException. " + ex.Message;
         }
         catch (NotSupportedException ex)
         {
-            Serilog.Log.Error("Error Setting Up Network Config File. NotSupportedException. " + ex.Message);
+            networkConfigFileError = "Error Setting Up Network Config File. NotSupportedException. " + ex.Message;
         }
 
         return filePath; // Return the file path

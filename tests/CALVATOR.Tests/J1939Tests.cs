@@ -73,19 +73,22 @@ public class J1939Tests
         using var module = new SwitchModule.SwitchModule(0, SixSwitchModule());
         var listener = Rig.Open(GatewayType.Peak, Rig.PeakChannel0);
         var network = services.GetRequiredService<INetworkFactory>().ObtainNetworkHandler(config);
+        var toolClaims = new List<byte>();
+        var claimedBeforeReported = new List<bool>();
+        config.OnChangedToolAddress += () => { lock (toolClaims) claimedBeforeReported.Add(toolClaims.Contains(config.Current.Address)); };
         network.Connect();
         try
         {
-            var toolClaims = new List<byte>();
             var watch = Stopwatch.StartNew();
             while (watch.ElapsedMilliseconds < 4500)
             {
                 var (code, id, data) = listener.ReceiveMessage(100);
                 if (code == CanResultCode.Ok && (id >> 8 & 0xFFFF) == 0xEEFF && BitConverter.ToUInt64(data) != module.Settings.Name)
-                    toolClaims.Add((byte)id);
+                    lock (toolClaims) toolClaims.Add((byte)id);
             }
 
             Assert.Equal(0x81, config.Current.Address);
+            Assert.All(claimedBeforeReported, Assert.True);   // an address is taken only after the tool has claimed it
             Assert.Equal(0x80, toolClaims.First());
             Assert.Equal(0x81, toolClaims.Last());
             Assert.DoesNotContain((byte)0x80, toolClaims.SkipWhile(a => a == 0x80));
@@ -159,6 +162,27 @@ public class J1939Tests
         Assert.Equal(ConfigurationCodes.Failed, service.WriteConfiguration(node, model));
         Assert.Contains("control byte 133", Assert.Single(service.Problems));
         Assert.Equal((200, 0, 0x01), (settings.DefaultBacklightIntensity, settings.AutoSleep, settings.Mode));
+    }
+
+    [Fact]
+    public void ANegativeAcknowledgementFromAnotherNodeForAnotherPgnDoesNotFailAWrite()
+    {
+        var settings = SixSwitchModule();
+        using var module = new SwitchModule.SwitchModule(0, settings);
+        var tool = Rig.Open(GatewayType.Kvaser, Rig.KvaserChannel0);
+        var otherNode = Rig.Open(GatewayType.Peak, Rig.PeakChannel0);
+        try
+        {
+            otherNode.SendMessage(0x18E8FF90, [0x01, 0xFF, 0xFF, 0xFF, 0xFF, 0xCA, 0xFE, 0x00], 8, true);
+
+            Assert.Equal(CanResultCode.Ok, J1939Writers.ChangeMode(tool, 0xF8, 0x80, DeviceMode.ConfigMode));
+            Assert.Equal(0x05, settings.Mode);
+        }
+        finally
+        {
+            tool.Close();
+            otherNode.Close();
+        }
     }
 
     [Fact]

@@ -14,12 +14,12 @@ public static class CanOpenSwitchReaders
         return CanOpenProtocol.ReadSDO(connection, targetAddress, CANOPEN_OBJECT_ID_DEVICE_NAME, CANOPEN_SUBIDX_DEVICE_NAME, data =>
         {
             // Find null terminator or use full length
-            int length = 0;
+            int length = -1;
             for (int i = 0; i < data.Length; i++)
             {
                 if (data[i] == 0) { length = i; break; }
             }
-            if (length == 0) length = data.Length;
+            if (length == -1) length = data.Length;
 
             return Encoding.ASCII.GetString(data, 0, length);
         });
@@ -40,7 +40,7 @@ public static class CanOpenSwitchReaders
             if (data.Length < 4)
                 return null;
 
-            int value = data[0] | (data[1] << 8) | (data[2] << 16) | (data[3] << 24);
+            uint value = (uint)(data[0] | (data[1] << 8) | (data[2] << 16) | (data[3] << 24));
             string version = "";
             while (value > 0)
             {
@@ -71,6 +71,7 @@ public static class CanOpenSwitchReaders
                 0 => DeviceMode.BootMode,
                 1 => DeviceMode.RunMode,
                 2 => DeviceMode.SleepMode,
+                3 => DeviceMode.DiagnosticsTest,
                 5 => DeviceMode.ConfigMode,
                 _ => throw new NotImplementedException($"Unkown CANopen Device Mode: {data[0]}")
             };

@@ -16,9 +16,12 @@ namespace CALVATOR.Plugin
         }
         public IReadOnlyList<GatewayInfo>? GetAvailableGateways()
         {
-            if (_availableGateways == null)
-                Refresh();
-            return _availableGateways;
+            lock (_sync)
+            {
+                if (_availableGateways == null)
+                    Refresh();
+                return _availableGateways;
+            }
         }
         public void Refresh()
         {
@@ -29,7 +32,10 @@ namespace CALVATOR.Plugin
         }
         public void Invalidate()
         {
-            _availableGateways = null;
+            lock (_sync)
+            {
+                _availableGateways = null;
+            }
         }
     }
 }

@@ -123,7 +123,7 @@ namespace CALVATOR.Services
 
         public SwitchDeviceBuilderCanOpen ReadDeviceName()
         {
-            return BindField(CanOpenSwitchReaders.ReadManufacturerDeviceName, (d, val) => d.VmSWIDString = val);
+            return BindField(CanOpenSwitchReaders.ReadManufacturerDeviceName, (d, val) => d.VmECUIDString = val);
         }
 
         public SwitchDeviceBuilderCanOpen ReadSoftwareVersion()

@@ -455,7 +455,9 @@ namespace CALVATOR.ViewModels
 
         public void Refresh()
         {
-            _deviceService.ReadConfiguration(_node);
+            var result = _deviceService.ReadConfiguration(_node);
+            if (result.Result == CanResultCode.Ok && result.Value != null)
+                LoadNewModel(result.Value);
         }
 
         public async Task RefreshAsync()

@@ -53,6 +53,9 @@ namespace CALVATOR.Network.CanOpen
                 ushort index_data = (ushort)(msg.Data[1] | (msg.Data[2] << 8));
                 byte subindex_data = msg.Data[3];
 
+                if ((msg.Data[0] & 0xE0) == 0x80)
+                    return CanResultCode.Nack;
+
                 return (index_data == index && subindex_data == subIndex)
                     ? CanResultCode.Ok
                     : CanResultCode.Filtered;
@@ -104,6 +107,9 @@ namespace CALVATOR.Network.CanOpen
                 {
                     if (msg == null || msg.Data == null || msg.Data.Length != 8)
                         return CanResultCode.Filtered;
+
+                    if (msg.ID == rxCobId && (msg.Data[0] & 0xE0) == 0x80)
+                        return CanResultCode.Nack;
 
                     return (msg.ID == rxCobId) ? CanResultCode.Ok : CanResultCode.Filtered;
                 };

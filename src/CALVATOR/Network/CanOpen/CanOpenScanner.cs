@@ -111,12 +111,14 @@ namespace CALVATOR.Network.CanOpen
 
                     Thread.Sleep(10);
                 }
-
-                _gateway.Close();
             }
             catch (OverflowException)
             {
 
+            }
+            finally
+            {
+                _gateway.Close();
             }
 
 

@@ -106,6 +106,7 @@ public class J1939ClaimManager
             {
                 SendAddressRequest();
                 SendAddressClaim(addressToTry);
+                var claimSentFor = addressToTry;
 
                 var sw = System.Diagnostics.Stopwatch.StartNew();
 
@@ -117,6 +118,14 @@ public class J1939ClaimManager
                     }
 
                     ReadAddressClaims(ref addressToTry);
+                }
+
+                // If throughout that no device has claimed the address, do it.
+                if (!claimed && addressToTry == claimSentFor && !token.IsCancellationRequested)
+                {
+                    claimed = true;
+                    ClaimedAddress = addressToTry;
+                    OnAddressClaimed?.Invoke(ClaimedAddress);
                 }
             }
 
@@ -147,6 +156,7 @@ public class J1939ClaimManager
                         {
                             SendAddressRequest();
                             SendAddressClaim(addressToTry);
+                            var claimSentFor = addressToTry;
 
                             var sw = System.Diagnostics.Stopwatch.StartNew();
 
@@ -158,6 +168,14 @@ public class J1939ClaimManager
                                 }
 
                                 ReadAddressClaims(ref addressToTry);
+                            }
+
+                            // If throughout that no device has claimed the address, do it.
+                            if (!claimed && addressToTry == claimSentFor && !token.IsCancellationRequested)
+                            {
+                                claimed = true;
+                                ClaimedAddress = addressToTry;
+                                OnAddressClaimed?.Invoke(ClaimedAddress);
                             }
                         }
 
@@ -215,14 +233,6 @@ public class J1939ClaimManager
         }
 
         CheckForTimeouts();
-
-        // If throughout that no device has claimed the address, do it.
-        if (!claimed)
-        {
-            claimed = true;
-            ClaimedAddress = addressToTry;
-            OnAddressClaimed?.Invoke(ClaimedAddress);
-        }
     }
 
     private void ReadAddressClaimsOnly()

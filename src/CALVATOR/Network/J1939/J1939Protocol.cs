@@ -198,14 +198,14 @@ namespace CALVATOR.Network.J1939
                     // Bytes 6–7 (msg.Data[5], msg.Data[6]) must match pgn (LSB, MSB)
                     int pgnFromData = msg.Data != null ? (msg.Data[6] << 8 | msg.Data[5]) : 0;
 
+                    // Verify it's actually from our device and for our PGN
+                    if (msgSource != destinationAddress || pgnFromData != pgn)
+                        return CanResultCode.Filtered;
+
                     // Control byte at byte 0 must be 0x00 (positive ACK)
                     byte controlByte = msg.Data?[0] ?? 0xFF;
                     if (controlByte != (byte)AckControlByteValue.PositiveAck)
                         return CanResultCode.Nack;
-
-                    // Additional check - verify it's actually for our PGN
-                    if (msgSource != destinationAddress || pgnFromData != pgn)
-                        return CanResultCode.Filtered;
 
                     return CanResultCode.Ok;
                 }, timeoutMs).Code;
