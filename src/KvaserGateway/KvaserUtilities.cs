@@ -10,14 +10,17 @@ namespace CALVATOR.KvaserGateway
 {
     public static class BaudRateExtensions
     {
+        // Kvaser CANlib's predefined bit rates (canBITRATE_1M = -1 ... canBITRATE_83K = -8)
         public static int ToKvaserValue(this BaudRate rate) => rate switch
         {
-            BaudRate.Baud50K => -3,
-            BaudRate.Baud100K => -4,
-            BaudRate.Baud250K => -5,
-            BaudRate.Baud125K => -8,
-            BaudRate.Baud500K => -6,
-            BaudRate.Baud1M => -7,
+            BaudRate.Baud50K => -7,
+            BaudRate.Baud62K => -6,
+            BaudRate.Baud83K => -8,
+            BaudRate.Baud100K => -5,
+            BaudRate.Baud250K => -3,
+            BaudRate.Baud125K => -4,
+            BaudRate.Baud500K => -2,
+            BaudRate.Baud1M => -1,
             _ => throw new ArgumentOutOfRangeException(nameof(rate), rate, "Unsupported baud rate")
         };
     }
@@ -110,10 +113,11 @@ namespace CALVATOR.KvaserGateway
         public (CanResultCode error, uint id, byte[] buffer) ReceiveMessage(int timeoutMs)
         {
             byte[] data = new byte[8];
-            if (Canlib.canReadWait(canHandle, out int id, data, out int dlc, out int flags, out long timestamp, timeoutMs) == Canlib.canStatus.canOK)
+            var status = Canlib.canReadWait(canHandle, out int id, data, out int dlc, out int flags, out long timestamp, timeoutMs);
+            if (status == Canlib.canStatus.canOK)
                 return (CanResultCode.Ok, (uint)id, data.Take(dlc).ToArray());
             else
-                return (CanResultCode.ReadFailed, (uint)id, null);
+                return (status == Canlib.canStatus.canERR_NOMSG ? CanResultCode.Timeout : CanResultCode.ReadFailed, (uint)id, null);
         }
 
         public CanReadResult ReceiveMessage(Func<CanMessage, CanResultCode> filter, int timeoutMs)

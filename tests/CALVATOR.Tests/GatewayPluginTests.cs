@@ -34,14 +34,27 @@ public class GatewayPluginTests
             var (code, id, data) = receiver.ReceiveMessage(500);
             Assert.Equal((CanResultCode.Ok, 0x18EF80F8u), (code, id));
             Assert.Equal([1, 2, 3], data);
-            Assert.NotEqual(CanResultCode.Ok, otherChannel.ReceiveMessage(100).error);
-            Assert.NotEqual(CanResultCode.Ok, sender.ReceiveMessage(100).error);
+            Assert.Equal(CanResultCode.Timeout, otherChannel.ReceiveMessage(100).error);
+            Assert.Equal(CanResultCode.Timeout, sender.ReceiveMessage(100).error);
         }
         finally
         {
             sender.Close();
             receiver.Close();
             otherChannel.Close();
+        }
+    }
+
+    [Fact]
+    public void AKvaserGatewayIsMadeAndOpensAt83KAnd62K()
+    {
+        foreach (var rate in new[] { BaudRate.Baud83K, BaudRate.Baud62K })
+        {
+            var config = Rig.Config(GatewayType.Kvaser, Rig.KvaserChannel0);
+            config.Current.BaudRate = rate;
+            var gateway = Rig.Gateways(config).CreateConfiguredGateway()!;
+            Assert.Equal(CanResultCode.Ok, gateway.Initialise());
+            gateway.Close();
         }
     }
 
